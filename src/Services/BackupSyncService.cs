@@ -190,7 +190,7 @@ namespace WinBins.Services
                     // The snapshot is taken before config.json is overwritten, so the settings in
                     // place before the import can still be recovered if the restored ones turn out
                     // to be unwanted.
-                    configService.CreateAutoBackupSnapshot(triggerOnly: true);
+                    configService.CreateAutoBackupSnapshot(force: true);
                     // The archive's bytes are written exactly as read, and Load then builds
                     // Current from that file rather than from the parsed copy.
                     File.WriteAllBytes(configService.ConfigFilePath, configBytes);

@@ -275,7 +275,7 @@ namespace WinBins.Services
             return Current;
         }
 
-        public void Save(bool notify = true)
+        public void Save(bool notify = true, bool createAutoBackupSnapshot = true)
         {
             if (Current == null)
             {
@@ -288,7 +288,7 @@ namespace WinBins.Services
 
             try
             {
-                if (File.Exists(ConfigFilePath))
+                if (createAutoBackupSnapshot && File.Exists(ConfigFilePath))
                 {
                     // The previous file is snapshotted before being replaced, subject to the
                     // five-minute throttle.

@@ -348,7 +348,7 @@ namespace WinBins.Services
             }
 
             if (cfgChanged)
-                _configService.Save(suppressBackup: false);
+                _configService.Save();
 
             JumpListService.SyncManagerJumpList(_configService, _iconService);
             CaptureTaskbarOrderAsync(forceRectScan: true);
@@ -426,7 +426,7 @@ namespace WinBins.Services
                 }
             }
             if (cfgChanged)
-                _configService.Save(suppressBackup: false);
+                _configService.Save();
 
             HashSet<string> activeIds = new HashSet<string>(
                 bins.Where(b => b.IsEnabledOnTaskbar).Select(b => b.Id),
@@ -973,7 +973,7 @@ namespace WinBins.Services
             }
 
             if (changed)
-                _configService.Save(suppressBackup: false);
+                _configService.Save();
         }
 
         /// <summary>
@@ -1129,7 +1129,7 @@ namespace WinBins.Services
                             if (!bin.IsEnabledOnTaskbar)
                             {
                                 bin.IsEnabledOnTaskbar = true;
-                                _configService.Save(suppressBackup: false);
+                                _configService.Save();
                             }
                             DestroyHost(host.BinId);
                             SyncShortcutsGuarded(bin);
@@ -1141,7 +1141,7 @@ namespace WinBins.Services
                             if (bin != null)
                             {
                                 bin.IsEnabledOnTaskbar = false;
-                                _configService.Save(suppressBackup: false);
+                                _configService.Save();
                             }
                             DestroyHost(host.BinId);
                             ShortcutService.RemoveStartMenuShortcut(host.BinId);

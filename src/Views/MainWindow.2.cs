@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
-using WinBins.Helpers;
 using WinBins.Models;
 using WinBins.Services;
 using WPoint = System.Windows.Point;

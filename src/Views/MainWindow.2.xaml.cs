@@ -21,8 +21,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using WinBins.Models;
 using WinBins.Services;
-using WinBins.Serialization;
-using WinBins.Windows;
 using WinForms = System.Windows.Forms;
 
 namespace WinBins.Views

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using WinBins.Helpers;
 using WinBins.Models;
 using WinBins.Services;
 

@@ -20,7 +20,6 @@ using System.Security.Principal;
 using WinBins.Models;
 using WinBins.Services;
 using WinBins.Interop;
-using WinBins.Controls;
 using Microsoft.Win32;
 using Forms = System.Windows.Forms;
 using Application = System.Windows.Application;

@@ -381,7 +381,7 @@ namespace WinBins.Views
                     else if (allBins.All(b => !b.HideRunningAppsOnTaskbar))
                         _configService.Current.HideRunningAppsOnTaskbar = false;
                 }
-                _configService.Save(saveConfig: false);
+                _configService.Save();
                 _runningAppsManager?.SyncRunningWindows(bin.HideRunningAppsOnTaskbar);
                 RefreshFullUi();
             }, iconGlyph: "\uECAA"));

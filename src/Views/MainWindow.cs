@@ -326,9 +326,9 @@ namespace WinBins.Views
                 {
                     _isRecordingGlobalSearchHotkey = false;
                     _configService.Current.GlobalSearchHotkey = string.Empty;
-                    // reload: false keeps the in-memory config objects as they are; _selectedBin
+                    // Save writes the in-memory config objects as they are; _selectedBin
                     // and other held references stay the same instances that were just edited.
-                    _configService.Save(reload: false);
+                    _configService.Save(false);
                     // Re-registers every bin hotkey plus the global search one from current
                     // config, so the new or cleared combo takes effect system-wide right away.
                     SyncAllHotkeys();
@@ -345,7 +345,7 @@ namespace WinBins.Views
                 {
                     _isRecordingGlobalSearchHotkey = false;
                     _configService.Current.GlobalSearchHotkey = comboText;
-                    _configService.Save(reload: false);
+                    _configService.Save(false);
                     SyncAllHotkeys();
                     RefreshFullUi();
                 }
@@ -376,7 +376,7 @@ namespace WinBins.Views
                 {
                     _isRecordingHotkey = false;
                     _selectedBin.Hotkey = string.Empty;
-                    _configService.Save(reload: false);
+                    _configService.Save(false);
                     SyncAllHotkeys();
                     RebuildRightPane();
                     e.Handled = true;
@@ -388,7 +388,7 @@ namespace WinBins.Views
                 {
                     _isRecordingHotkey = false;
                     _selectedBin.Hotkey = comboText;
-                    _configService.Save(reload: false);
+                    _configService.Save(false);
                     SyncAllHotkeys();
                     RebuildRightPane();
                 }

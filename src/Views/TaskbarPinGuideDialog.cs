@@ -338,9 +338,9 @@ namespace WinBins.Views
             if (_configService.Current.HidePinToTaskbarPrompt != val)
             {
                 _configService.Current.HidePinToTaskbarPrompt = val;
-                // Saves without flushing; listeners are notified right after the value is stored
-                // in memory.
-                _configService.Save(flush: false);
+                // Saves without raising ConfigChanged; this dialog's listeners are notified right
+                // after the value is stored.
+                _configService.Save(false);
                 SuppressionPreferenceChanged?.Invoke();
             }
         }
