@@ -22,7 +22,9 @@ namespace WinBins.Services
     /// </summary>
     public sealed class AnalyticsService : IDisposable
     {
-        private const string CounterBaseUrl = "https://counter.example/counter/bins/";
+        // WINBINS_COUNTER_URL, when set, points the counts at another counter server (e.g. the
+        // stand-in in stubs/); it is read on each send and must end with "/".
+        private static string CounterBaseUrl => Environment.GetEnvironmentVariable("WINBINS_COUNTER_URL") ?? "https://counter.example/counter/bins/";
         private const string StateFileName = "analytics.json";
         private const int RequestTimeoutMs = 3500;
         private static readonly TimeSpan InitialDelay = TimeSpan.FromSeconds(8);

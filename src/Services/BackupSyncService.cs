@@ -15,8 +15,11 @@ namespace WinBins.Services
     {
         public const string WebsiteUrl = "https://app.zenrelio.example/bins";
         public const string GitHubRepoUrl = "https://github.com/zenrelio/Bins";
-        private const string LatestReleaseApiUrl = "https://api.github.com/repos/zenrelio/Bins/releases/latest";
-        private const string TagsApiUrl = "https://api.github.com/repos/zenrelio/Bins/tags";
+        // WINBINS_RELEASES_API_URL, when set, points the update check at another releases server
+        // (e.g. the stand-in in stubs/); it is read on each check.
+        private static string ReleasesApiUrl => Environment.GetEnvironmentVariable("WINBINS_RELEASES_API_URL") ?? "https://api.github.com/repos/zenrelio/Bins";
+        private static string LatestReleaseApiUrl => ReleasesApiUrl + "/releases/latest";
+        private static string TagsApiUrl => ReleasesApiUrl + "/tags";
 
         public static bool ExportBackupArchive(ConfigService configService, string destinationBinsFilePath, out string error)
         {
