@@ -715,7 +715,7 @@ namespace WinBins.Services
                                          (int)Math.Round(overRect.Top + overRect.Height / 2.0));
             // Taskbar thumbnails near the bin are dismissed on every tick while over it, so the
             // system preview does not cover the app's own pop-up.
-            Win32Interop.DismissTaskbarThumbnailWindows(popupPoint, forceClearAll: true);
+            Win32Interop.DismissTaskbarThumbnailWindows(popupPoint, forceHideAll: true);
 
             if (!string.Equals(_hoveredBinId, overBinId, StringComparison.OrdinalIgnoreCase))
             {
@@ -748,7 +748,7 @@ namespace WinBins.Services
 
             if (hoverEnabled || isDragAction)
             {
-                Win32Interop.DismissTaskbarThumbnailWindows(cbPoint, forceClearAll: true);
+                Win32Interop.DismissTaskbarThumbnailWindows(cbPoint, forceHideAll: true);
                 BinTaskbarHoverTriggered?.Invoke(overBin, cbPoint, isDragAction);
             }
             else if (!isClickDown)

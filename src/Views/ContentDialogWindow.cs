@@ -41,7 +41,7 @@ namespace WinBins.Views
             this.SourceInitialized += (_, __) =>
             {
                 var hwnd = new WindowInteropHelper(this).Handle;
-                Win32Interop.ApplyWindows11WindowStyling(hwnd, applyMica: false, applyAcrylic: false, useDarkMode: !FluentTheme.IsLightThemeActive);
+                Win32Interop.ApplyWindows11WindowStyling(hwnd, false, false, null, false, !FluentTheme.IsLightThemeActive);
             };
 
             // A null or empty close text gives the single right-aligned button layout.

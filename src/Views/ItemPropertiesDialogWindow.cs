@@ -84,9 +84,9 @@ namespace WinBins.Views
                 // The window handle first exists at SourceInitialized, so the titlebar styling
                 // cannot be applied in the constructor.
                 var hwnd = new WindowInteropHelper(this).Handle;
-                Win32Interop.ApplyWindows11WindowStyling(hwnd, useAero: false, allowDarkMode: false,
-                    captionColorRef: FluentTheme.ActiveCaptionColorRef, useRoundedCorners: false,
-                    forceDwmCaptionForImmersive: !FluentTheme.IsLightThemeActive);
+                Win32Interop.ApplyWindows11WindowStyling(hwnd, captionMica: false, immersiveDark: false,
+                    captionColorRef: FluentTheme.ActiveCaptionColorRef, rounded: false,
+                    captionImmersiveDark: !FluentTheme.IsLightThemeActive);
             };
 
             // Escape closes the dialog as cancelled. This is handled in the preview phase so a
