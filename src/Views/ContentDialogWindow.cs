@@ -10,6 +10,9 @@ namespace WinBins.Views
 {
     public class ContentDialogWindow : Window
     {
+        /// <summary>The panel holding the title and message, where a derived dialog adds its input.</summary>
+        protected StackPanel BodyPanel { get; }
+
         public ContentDialogWindow(string title, string message, string primaryButtonText, string closeButtonText = null, bool isDestructive = false)
         {
             // The window title falls back to "Bins" when the title is null, while the heading text
@@ -83,6 +86,7 @@ namespace WinBins.Views
             // The transparent brush makes the empty space between the text blocks hit-testable, so
             // a press anywhere in the panel starts a drag.
             var content = new StackPanel { Margin = new Thickness(24, 22, 24, 22), Background = Brushes.Transparent };
+            BodyPanel = content;
             content.MouseLeftButtonDown += (s, e) =>
             {
                 if (e.ButtonState == MouseButtonState.Pressed)
@@ -130,7 +134,7 @@ namespace WinBins.Views
                 var buttonsGrid = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2 };
                 // A destructive action turns off primary styling in favour of destructive styling.
                 // Only the look changes; the click still returns true.
-                var primaryButton = FluentTheme.CreateButton(primaryButtonText ?? "OK", isPrimary: !isDestructive, padding: new Thickness(16, 7, 16, 7), isDestructive: isDestructive);
+                var primaryButton = FluentTheme.CreateButton(primaryButtonText ?? "OK", isPrimary: !isDestructive, padding: new Thickness(16, 7, 16, 7), isDangerSolid: isDestructive);
                 primaryButton.Height = 32;
                 primaryButton.Margin = new Thickness(0, 0, 4, 0);
                 primaryButton.Click += (_, __) =>

@@ -848,7 +848,7 @@ public static class FluentTheme
         return tb;
     }
 
-    public static CheckBox CreateToggleCheckBox(string label, bool isChecked)
+    public static CheckBox CreateToggleCheckBox(string label = null, bool isChecked = false)
     {
         var cb = new CheckBox
         {
