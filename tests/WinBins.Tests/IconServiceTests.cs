@@ -1,0 +1,82 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using WinBins.Models;
+using WinBins.Services;
+using Xunit;
+
+namespace WinBins.Tests
+{
+    public class IconServiceTests
+    {
+        [Fact]
+        public void IconSignatureFollowsIconSettingsNotName()
+        {
+            var bin = new BinGroup { Name = "Work" };
+            string signature = IconService.ComputeIconSignature(bin);
+            Func<Action<BinGroup>, bool> changes = edit =>
+            {
+                edit(bin);
+                string next = IconService.ComputeIconSignature(bin);
+                bool changed = next != signature;
+                signature = next;
+                return changed;
+            };
+
+            Assert.False(changes(b => b.Name = "Renamed"));
+            Assert.True(changes(b => b.IconRevision++));
+            Assert.True(changes(b => b.IconMode = BinIconMode.Grid3x3));
+            Assert.True(changes(b => b.ShowMosaicBackplate = true));
+            Assert.True(changes(b => b.AccentColorHex = "#F43F5E"));
+            Assert.True(changes(b => b.CustomIconPath = @"C:\icons\work.ico"));
+            Assert.True(changes(b => b.CustomIconIndex = 3));
+            Assert.True(changes(b => b.BadgeText = "W"));
+            // The accent is drawn only with the backplate or the monogram, so elsewhere it
+            // rebuilds nothing, as the manager's accent swatches expect.
+            Assert.True(changes(b => b.ShowMosaicBackplate = false));
+            Assert.False(changes(b => b.AccentColorHex = "#10B981"));
+        }
+
+        [Fact]
+        public void BinIcoFileIsWrittenToIconsFolderAndLeftOutOfExport()
+        {
+            var config = new ConfigService(ConfigServiceTests.NewFolder());
+            config.Load();
+            string logo = Path.Combine(ConfigServiceTests.NewFolder(), "logo.png");
+            using (var bitmap = new Bitmap(40, 40))
+            {
+                bitmap.Save(logo, ImageFormat.Png);
+            }
+            BinGroup bin = config.Current.Bins[0];
+            bin.Items.Add(new BinItem { Name = "Site", TargetPath = "https://example.org", Kind = BinItemKind.WebUrl, CustomIconPath = logo });
+            bin.Items.Add(BinItem.FromSnippet("Sig", "Best regards"));
+            var icons = new IconService(config);
+
+            string icoPath = icons.EnsureBinIcoFile(bin);
+            Assert.Equal(Path.Combine(config.IconsFolder, "bin_" + bin.Id + ".ico"), icoPath);
+            byte[] ico = File.ReadAllBytes(icoPath);
+            // ICONDIR: reserved 0, type 1 (icon), six sizes.
+            Assert.Equal(new byte[] { 0, 0, 1, 0, 6, 0 }, ico.Take(6).ToArray());
+
+            // The file is written again only once the icon changed.
+            var old = new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            File.SetLastWriteTimeUtc(icoPath, old);
+            icons.EnsureBinIcoFile(bin);
+            Assert.Equal(old, File.GetLastWriteTimeUtc(icoPath));
+            bin.IconRevision++;
+            icons.EnsureBinIcoFile(bin);
+            Assert.NotEqual(old, File.GetLastWriteTimeUtc(icoPath));
+
+            string archive = Path.Combine(ConfigServiceTests.NewFolder(), "backup.bins");
+            Assert.True(BackupSyncService.ExportBackupArchive(config, archive, out string error), error);
+            using (ZipArchive zip = ZipFile.OpenRead(archive))
+            {
+                Assert.Contains(zip.Entries, e => e.FullName == "Icons/logo.png");
+                Assert.DoesNotContain(zip.Entries, e => e.Name.StartsWith("bin_", StringComparison.Ordinal));
+            }
+        }
+    }
+}
