@@ -312,7 +312,7 @@ namespace WinBins.Views
 
         // ════════════════════════════════════ LAYOUT HELPERS ════════════════════════════════════
 
-        private static TextBlock CreateFieldLabel(string text, double topMargin = 12) => new TextBlock
+        internal static TextBlock CreateFieldLabel(string text, double topMargin = 12) => new TextBlock
         {
             Text = text,
             FontSize = 12,
