@@ -189,7 +189,7 @@ namespace WinBins.Views
             _profilesWrapPanel = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(30, 0, 0, 6) };
             profilesStack.Children.Add(_profilesWrapPanel);
 
-            var saveProfileBtn = FluentTheme.CreateButton("Save current as Profile...", false, false, false, new Thickness(11, 6, 12, 6), glyph: "\uE74E");
+            var saveProfileBtn = FluentTheme.CreateButton("Save current as Profile...", false, false, false, new Thickness(11, 6, 12, 6), iconGlyph: "\uE74E");
             saveProfileBtn.HorizontalAlignment = HorizontalAlignment.Left;
             saveProfileBtn.Margin = new Thickness(30, 2, 0, 2);
             saveProfileBtn.Click += SaveCurrentAsProfile_Click;
@@ -201,7 +201,7 @@ namespace WinBins.Views
             stack.Children.Add(CreateSettingsSectionHeader("Behavior", false));
 
             var globalSearchStack = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-            var openSearchNowBtn = FluentTheme.CreateButton("Search now", false, false, false, new Thickness(10, 5, 11, 5), glyph: "\uE721");
+            var openSearchNowBtn = FluentTheme.CreateButton("Search now", false, false, false, new Thickness(10, 5, 11, 5), iconGlyph: "\uE721");
             openSearchNowBtn.Margin = new Thickness(0, 0, 8, 0);
             // If no search callback was supplied, the button does nothing.
             openSearchNowBtn.Click += (_, __) => _onOpenSearch?.Invoke();
@@ -318,17 +318,17 @@ namespace WinBins.Views
             // The buttons sit in a WrapPanel so they move to a new line when the window is narrow,
             // instead of being clipped.
             var backupButtonsStack = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(30, 0, 0, 0) };
-            var exportBackupBtn = FluentTheme.CreateButton("Export .bins...", false, false, false, new Thickness(11, 6, 12, 6), glyph: "\uEDE1");
+            var exportBackupBtn = FluentTheme.CreateButton("Export .bins...", false, false, false, new Thickness(11, 6, 12, 6), iconGlyph: "\uEDE1");
             exportBackupBtn.Margin = new Thickness(0, 0, 8, 4);
             exportBackupBtn.Click += ExportBinsBackup_Click;
             backupButtonsStack.Children.Add(exportBackupBtn);
 
-            var importBackupBtn = FluentTheme.CreateButton("Import .bins...", false, false, false, new Thickness(11, 6, 12, 6), glyph: "\uE896");
+            var importBackupBtn = FluentTheme.CreateButton("Import .bins...", false, false, false, new Thickness(11, 6, 12, 6), iconGlyph: "\uE896");
             importBackupBtn.Margin = new Thickness(0, 0, 8, 4);
             importBackupBtn.Click += ImportBinsBackup_Click;
             backupButtonsStack.Children.Add(importBackupBtn);
 
-            var restoreAutoBtn = FluentTheme.CreateButton("Auto-backups...", false, false, false, new Thickness(11, 6, 12, 6), glyph: "\uE81C");
+            var restoreAutoBtn = FluentTheme.CreateButton("Auto-backups...", false, false, false, new Thickness(11, 6, 12, 6), iconGlyph: "\uE81C");
             restoreAutoBtn.Margin = new Thickness(0, 0, 0, 4);
             restoreAutoBtn.ToolTip = "Restore one of the last 5 automatic configuration snapshots";
             restoreAutoBtn.Click += RestoreAutoBackup_Click;
@@ -370,7 +370,7 @@ namespace WinBins.Views
             syncGrid.Children.Add(syncStack);
 
             var syncButtonsStack = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-            var chooseSyncBtn = FluentTheme.CreateButton("Choose folder...", false, false, false, new Thickness(11, 6, 12, 6), glyph: "\uE8B7");
+            var chooseSyncBtn = FluentTheme.CreateButton("Choose folder...", false, false, false, new Thickness(11, 6, 12, 6), iconGlyph: "\uE8B7");
             chooseSyncBtn.Click += ChooseSyncFolder_Click;
             syncButtonsStack.Children.Add(chooseSyncBtn);
 

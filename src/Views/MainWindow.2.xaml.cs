@@ -198,10 +198,10 @@ namespace WinBins.Views
             if (_flyoutDrawerOverlay == null)
                 return;
 
-            // The drawer shows only when expanded, the canvas pane is active and a bin is
+            // The drawer shows only when expanded, the Bin pane is active and a bin is
             // selected, so switching panes or clearing the selection hides it while
             // _flyoutOptionsExpanded stays true.
-            bool visible = _flyoutOptionsExpanded && _activePane == WorkspacePane.Canvas && _selectedBin != null;
+            bool visible = _flyoutOptionsExpanded && _activePane == WorkspacePane.Bin && _selectedBin != null;
             _flyoutDrawerOverlay.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
 
             if (visible && animateIn && _flyoutDrawerTranslate != null)

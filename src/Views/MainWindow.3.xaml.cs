@@ -65,7 +65,7 @@ namespace WinBins.Views
             rowGrid.Children.Add(textStack);
 
             var actions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-            var open = FluentTheme.CreateButton("Open", primary: false, compact: false, danger: false, padding: new Thickness(10, 4, 10, 4), iconGlyph: "\uE8A7");
+            var open = FluentTheme.CreateButton("Open", padding: new Thickness(10, 4, 10, 4), iconGlyph: "\uE8A7");
             open.Margin = new Thickness(0, 0, 6, 0);
             open.Click += delegate {
                 try
@@ -106,12 +106,12 @@ namespace WinBins.Views
             popup.PlacementTarget = anchor;
             popup.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
 
-            popup.Items.Add(FluentTheme.CreateMenuItem("Empty Bin", delegate { CreateNewBin_Click(null, null); }, icon: "\uE710"));
+            popup.Items.Add(FluentTheme.CreateMenuItem("Empty Bin", delegate { CreateNewBin_Click(null, null); }, iconGlyph: "\uE710"));
             popup.Items.Add(FluentTheme.CreateMenuSeparator());
 
-            popup.Items.Add(FluentTheme.CreateMenuItem("Downloads Smart Bin (Live)", delegate { CreateSmartFolderBin("Downloads", GetDownloadsFolderPath(), "#06B6D4", LiveFolderSortOrder.NewestFirst); }, icon: "\uE896"));
-            popup.Items.Add(FluentTheme.CreateMenuItem("Desktop Smart Bin (Live)", delegate { CreateSmartFolderBin("Desktop", Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "#3B82F6", LiveFolderSortOrder.NewestFirst); }, icon: "\uE8FC"));
-            popup.Items.Add(FluentTheme.CreateMenuItem("Documents Smart Bin (Live)", delegate { CreateSmartFolderBin("Documents", Environment.GetFolderPath(Environment.SpecialFolder.Personal), "#8B5CF6", LiveFolderSortOrder.NewestFirst); }, icon: "\uE8A5"));
+            popup.Items.Add(FluentTheme.CreateMenuItem("Downloads Smart Bin (Live)", delegate { CreateSmartFolderBin("Downloads", GetDownloadsFolderPath(), "#06B6D4", LiveFolderSortOrder.NewestFirst); }, iconGlyph: "\uE896"));
+            popup.Items.Add(FluentTheme.CreateMenuItem("Desktop Smart Bin (Live)", delegate { CreateSmartFolderBin("Desktop", Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "#3B82F6", LiveFolderSortOrder.NewestFirst); }, iconGlyph: "\uE8FC"));
+            popup.Items.Add(FluentTheme.CreateMenuItem("Documents Smart Bin (Live)", delegate { CreateSmartFolderBin("Documents", Environment.GetFolderPath(Environment.SpecialFolder.Personal), "#8B5CF6", LiveFolderSortOrder.NewestFirst); }, iconGlyph: "\uE8A5"));
             popup.Items.Add(FluentTheme.CreateMenuItem("Custom Live Folder Bin...", delegate {
                 using (var fbd = new System.Windows.Forms.FolderBrowserDialog())
                 {
@@ -122,7 +122,7 @@ namespace WinBins.Views
                         CreateSmartFolderBin(GetFolderLeafLabel(fbd.SelectedPath), fbd.SelectedPath, "#10B981", LiveFolderSortOrder.NewestFirst);
                     }
                 }
-            }, icon: "\uE8F4"));
+            }, iconGlyph: "\uE8F4"));
 
             popup.IsOpen = true;
         }
@@ -196,9 +196,9 @@ namespace WinBins.Views
             popup.PlacementTarget = anchor;
             popup.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
 
-            popup.Items.Add(FluentTheme.CreateMenuItem("Downloads", delegate { ApplyLiveFolderSmartConfig(GetDownloadsFolderPath()); }, icon: "\uE896"));
-            popup.Items.Add(FluentTheme.CreateMenuItem("Desktop", delegate { ApplyLiveFolderSmartConfig(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)); }, icon: "\uE8FC"));
-            popup.Items.Add(FluentTheme.CreateMenuItem("Documents", delegate { ApplyLiveFolderSmartConfig(Environment.GetFolderPath(Environment.SpecialFolder.Personal)); }, icon: "\uE8A5"));
+            popup.Items.Add(FluentTheme.CreateMenuItem("Downloads", delegate { ApplyLiveFolderSmartConfig(GetDownloadsFolderPath()); }, iconGlyph: "\uE896"));
+            popup.Items.Add(FluentTheme.CreateMenuItem("Desktop", delegate { ApplyLiveFolderSmartConfig(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)); }, iconGlyph: "\uE8FC"));
+            popup.Items.Add(FluentTheme.CreateMenuItem("Documents", delegate { ApplyLiveFolderSmartConfig(Environment.GetFolderPath(Environment.SpecialFolder.Personal)); }, iconGlyph: "\uE8A5"));
             popup.Items.Add(FluentTheme.CreateMenuSeparator());
             popup.Items.Add(FluentTheme.CreateMenuItem("Choose folder...", delegate {
                 using (var fbd = new System.Windows.Forms.FolderBrowserDialog())
@@ -213,7 +213,7 @@ namespace WinBins.Views
                     if (fbd.ShowDialog() == System.Windows.Forms.DialogResult.OK && !string.IsNullOrWhiteSpace(fbd.SelectedPath))
                         ApplyLiveFolderSmartConfig(fbd.SelectedPath);
                 }
-            }, icon: "\uE8B7"));
+            }, iconGlyph: "\uE8B7"));
 
             popup.IsOpen = true;
         }

@@ -168,9 +168,9 @@ namespace WinBins.Views
                             !string.Equals(newName, item.Name, StringComparison.Ordinal))
                         {
                             item.Name = newName;
-                            // postRefresh is false here; the rebuild needed to leave edit mode is
-                            // expected from this save path.
-                            SaveAndSyncSelectedBin(postRefresh: false);
+                            // A rename needs no icon redraw; the rebuild needed to leave edit mode
+                            // comes from this save path.
+                            SaveAndSyncSelectedBin(false);
                         }
                         else
                         {
@@ -395,7 +395,7 @@ namespace WinBins.Views
                 downBtn.Click += (_, __) => MoveSelectedBinItem(index, index + 1);
                 actions.Children.Add(downBtn);
 
-                Button itemMoreBtn = FluentTheme.CreateIconButton("\uE712", "More", false, 28, fontSize: 12);
+                Button itemMoreBtn = FluentTheme.CreateIconButton("\uE712", "More", false, 28, iconSize: 12);
                 itemMoreBtn.Click += (_, __) => OpenItemContextMenu(itemMoreBtn, item, index);
                 actions.Children.Add(itemMoreBtn);
 

@@ -419,11 +419,11 @@ namespace WinBins.Views
 				_configService.Save();
 			}
 		}
-		private void SaveAndSyncSelectedBin(bool bumpIcon)
+		private void SaveAndSyncSelectedBin(bool redrawTaskbar = true)
 		{
 			if (_selectedBin != null)
 			{
-				if (bumpIcon)
+				if (redrawTaskbar)
 				{
 					// Raising IconRevision marks the bin's icon as changed so the taskbar and
 					// popup redraw it instead of reusing the old image.
@@ -524,7 +524,7 @@ namespace WinBins.Views
 						// tile appears at once; the fetch then refreshes this captured bin even if
 						// the selection changes meanwhile.
 						selectedBin.Items.Add(binItem);
-						SaveAndSyncSelectedBin(bumpIcon: true);
+						SaveAndSyncSelectedBin(true);
 						FetchFaviconAndRefresh(selectedBin, binItem);
 					}
 				}
@@ -607,12 +607,12 @@ namespace WinBins.Views
 			_dropHighlightOverlay.Visibility = Visibility.Collapsed;
 		}
 
-		private void SetSelectedBinLiveFolder(string path)
+		private void ApplyLiveFolderSmartConfig(string path)
 		{
 			if (!string.IsNullOrWhiteSpace(path) && _selectedBin != null)
 			{
 				_selectedBin.LiveFolderPath = path;
-				SaveAndSyncSelectedBin(bumpIcon: true);
+				SaveAndSyncSelectedBin(true);
 			}
 		}
 

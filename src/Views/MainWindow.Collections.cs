@@ -209,7 +209,7 @@ namespace WinBins.Views
                 menu.Items.Add(FluentTheme.CreateMenuItem("Reset default name", () =>
                 {
                     item.Name = defaultName;
-                    SaveAndSyncSelectedBin(redrawIcons: false);
+                    SaveAndSyncSelectedBin(false);
                 }, false, "\uE777"));
             }
 
@@ -232,7 +232,7 @@ namespace WinBins.Views
             if (_selectedBin.IsEnabledOnTaskbar) return;
 
             _selectedBin.IsEnabledOnTaskbar = true;
-            SaveAndSyncSelectedBin(redrawIcons: false);
+            SaveAndSyncSelectedBin(false);
 
             ShowTaskbarPinGuide(_selectedBin, forceShow: false);
         }
@@ -338,7 +338,7 @@ namespace WinBins.Views
                 menu.Items.Add(FluentTheme.CreateMenuItem("Remove from Taskbar", () =>
                 {
                     _selectedBin.IsEnabledOnTaskbar = false;
-                    SaveAndSyncSelectedBin(redrawIcons: false);
+                    SaveAndSyncSelectedBin(false);
                 }, false, "\uE77A"));
             }
             else
@@ -346,7 +346,7 @@ namespace WinBins.Views
                 menu.Items.Add(FluentTheme.CreateMenuItem("Add to Taskbar", () =>
                 {
                     _selectedBin.IsEnabledOnTaskbar = true;
-                    SaveAndSyncSelectedBin(redrawIcons: false);
+                    SaveAndSyncSelectedBin(false);
                     ShowTaskbarPinGuide(_selectedBin, forceShow: false);
                 }, false, "\uE718"));
             }
@@ -533,7 +533,7 @@ namespace WinBins.Views
 
             if (duplicateIds.Count > 0)
             {
-                var removeDuplicatesBtn = FluentTheme.CreateButton($"Remove {duplicateIds.Count} duplicate{(duplicateIds.Count == 1 ? "" : "s")}", isPrimary: false, isCompact: false, padding: new Thickness(9, 4, 9, 4), toolTip: null);
+                var removeDuplicatesBtn = FluentTheme.CreateButton($"Remove {duplicateIds.Count} duplicate{(duplicateIds.Count == 1 ? "" : "s")}", isPrimary: false, padding: new Thickness(9, 4, 9, 4));
                 removeDuplicatesBtn.FontSize = 11.5;
                 removeDuplicatesBtn.Margin = new Thickness(0, 0, 6, 0);
                 removeDuplicatesBtn.Click += (_, __) =>
@@ -549,7 +549,7 @@ namespace WinBins.Views
 
             if (brokenIds.Count > 0)
             {
-                var removeMissingBtn = FluentTheme.CreateButton($"Remove {brokenIds.Count} missing", isPrimary: false, isCompact: false, preferDanger: true, padding: new Thickness(9, 4, 9, 4), toolTip: null);
+                var removeMissingBtn = FluentTheme.CreateButton($"Remove {brokenIds.Count} missing", isPrimary: false, isDanger: true, padding: new Thickness(9, 4, 9, 4));
                 removeMissingBtn.FontSize = 11.5;
                 removeMissingBtn.Click += (_, __) =>
                 {

@@ -347,13 +347,13 @@ namespace WinBins.Views
             {
                 menu.Items.Add(FluentTheme.CreateMenuItem("How to pin & lock position...", () =>
                 {
-                    ShowTaskbarPinGuide(bin, isNewPin: true);
+                    ShowTaskbarPinGuide(bin, forceShow: true);
                 }, iconGlyph: "\uE718"));
                 menu.Items.Add(FluentTheme.CreateMenuItem("Remove from taskbar", () =>
                 {
                     _selectedBin = bin;
                     bin.IsEnabledOnTaskbar = false;
-                    SaveAndSyncSelectedBin(saveConfig: false);
+                    SaveAndSyncSelectedBin(false);
                 }, iconGlyph: "\uE77A"));
             }
             else
@@ -362,8 +362,8 @@ namespace WinBins.Views
                 {
                     _selectedBin = bin;
                     bin.IsEnabledOnTaskbar = true;
-                    SaveAndSyncSelectedBin(saveConfig: false);
-                    ShowTaskbarPinGuide(bin, isNewPin: false);
+                    SaveAndSyncSelectedBin(false);
+                    ShowTaskbarPinGuide(bin, forceShow: false);
                 }, iconGlyph: "\uE718"));
             }
 
@@ -397,7 +397,7 @@ namespace WinBins.Views
             {
                 _selectedBin = bin;
                 DeleteSelectedBin_Click(null, null);
-            }, isDestructive: true, iconGlyph: "\uE74D"));
+            }, isDanger: true, iconGlyph: "\uE74D"));
 
             menu.IsOpen = true;
         }
