@@ -338,6 +338,9 @@ namespace WinBins
                 }
             };
 
+            // The manager saves without telling App, so each save (a bin created, renamed or
+            // deleted, a profile switched) rebuilds the tray's bin and profile entries.
+            _configService!.ConfigChanged += () => Dispatcher.BeginInvoke(new Action(RebuildTrayMenu));
             RebuildTrayMenu();
         }
 
