@@ -63,12 +63,13 @@ namespace WinBins.Services
         /// <summary>
         /// The text of a recorded key press: modifiers in the order Ctrl, Alt, Shift, Win, then
         /// the key, joined by "+"; digit keys are written as the digit and other keys by their
-        /// Key name ("Space", "F5", "B"). Empty when no modifier is held or the key is itself a
-        /// modifier, so recording goes on.
+        /// Key name ("Space", "F5", "B"). Empty when neither Ctrl, Alt nor Win is held (Shift alone
+        /// would take a typed character from every app) or the key is itself a modifier, so
+        /// recording goes on.
         /// </summary>
         public static string FormatHotkey(ModifierKeys modifiers, Key key)
         {
-            if (modifiers == ModifierKeys.None || IsModifierOrNoKey(key)) return string.Empty;
+            if ((modifiers & (ModifierKeys.Control | ModifierKeys.Alt | ModifierKeys.Windows)) == 0 || IsModifierOrNoKey(key)) return string.Empty;
 
             var parts = new List<string>();
             if ((modifiers & ModifierKeys.Control) != 0) parts.Add("Ctrl");

@@ -67,11 +67,6 @@ namespace WinBins.Services
         /// disposes them once the UI work has settled.
         /// </summary>
         private readonly Dictionary<string, Bitmap> _gdiBitmapCache = new Dictionary<string, Bitmap>(StringComparer.OrdinalIgnoreCase);
-        /// <summary>
-        /// Signature each .ico file was written for in this session. A file from an earlier
-        /// session is written once more, since nothing on disk tells which signature it shows.
-        /// </summary>
-        private readonly Dictionary<string, string> _writtenIcoSignatures = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public IconService(ConfigService configService)
         {
@@ -154,23 +149,28 @@ namespace WinBins.Services
         }
 
         /// <summary>
-        /// Path of IconsFolder\bin_&lt;id&gt;.ico, written with every size in IcoSizes when this
-        /// session has not written it for the bin's current signature. A failed write leaves the
-        /// old file and still returns the path.
+        /// Path of IconsFolder\bin_&lt;id&gt;_&lt;hash of the icon signature&gt;.ico, written with every
+        /// size in IcoSizes when missing. Explorer caches icons by path, so a changed icon gets a
+        /// new file, which the shortcuts and pins are then pointed at; the bin's older files are
+        /// deleted. A failed write still returns the path.
         /// </summary>
         public string EnsureBinIcoFile(BinGroup bin)
         {
             string iconsFolder = _configService.IconsFolder;
-            string icoPath = Path.Combine(iconsFolder, "bin_" + bin.Id + ".ico");
-            string signature = ComputeIconSignature(bin);
-            if (File.Exists(icoPath) && _writtenIcoSignatures.TryGetValue(icoPath, out string written) && written == signature)
+            string prefix = "bin_" + bin.Id + "_";
+            string icoPath = Path.Combine(iconsFolder, prefix + ComputeIconSignature(bin).GetHashCode().ToString("x8") + ".ico");
+            if (File.Exists(icoPath))
                 return icoPath;
 
             try
             {
                 Directory.CreateDirectory(iconsFolder);
                 File.WriteAllBytes(icoPath, BuildIcoFile(bin));
-                _writtenIcoSignatures[icoPath] = signature;
+                foreach (string old in Directory.GetFiles(iconsFolder, prefix + "*.ico"))
+                {
+                    if (!string.Equals(old, icoPath, StringComparison.OrdinalIgnoreCase))
+                        File.Delete(old);
+                }
             }
             catch { }
             return icoPath;
@@ -662,6 +662,10 @@ namespace WinBins.Services
             {
                 if (hex.Length > 0)
                     return ColorTranslator.FromHtml("#" + hex);
+            }
+            catch { }
+            try
+            {
                 // DWM keeps the accent as 0xAABBGGRR.
                 using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\DWM", false))
                 {

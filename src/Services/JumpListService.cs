@@ -199,8 +199,13 @@ namespace WinBins.Services
                     foreach (var category in categories)
                     {
                         var entries = category.Item2.Where(e => !removed.Contains(e.Arguments)).ToList();
+                        // The shell refuses custom categories while recent items are turned off;
+                        // the tasks are still added then.
                         if (entries.Count > 0)
-                            list.AppendCategory(category.Item1, CreateCollection(entries, toRelease));
+                        {
+                            try { list.AppendCategory(category.Item1, CreateCollection(entries, toRelease)); }
+                            catch { }
+                        }
                     }
                     list.AddUserTasks(CreateCollection(tasks, toRelease));
                     list.CommitList();

@@ -612,6 +612,8 @@ namespace WinBins.Views
 			if (!string.IsNullOrWhiteSpace(path) && _selectedBin != null)
 			{
 				_selectedBin.LiveFolderPath = path;
+				// Recent mode overrides the path, so choosing a folder turns it off.
+				_selectedBin.LiveFolderRecentMode = false;
 				SaveAndSyncSelectedBin(true);
 			}
 		}

@@ -24,9 +24,10 @@ namespace WinBins.Tests
         {
             Assert.Equal("Ctrl+Alt+Space", GlobalHotkeyManager.FormatHotkey(ModifierKeys.Alt | ModifierKeys.Control, Key.Space));
             Assert.Equal("Alt+1", GlobalHotkeyManager.FormatHotkey(ModifierKeys.Alt, Key.D1));
-            // A lone modifier or a key without one is no combination; recording goes on.
+            // A lone modifier, or a key without Ctrl, Alt or Win, is no combination; recording goes on.
             Assert.Equal("", GlobalHotkeyManager.FormatHotkey(ModifierKeys.Control, Key.LeftCtrl));
             Assert.Equal("", GlobalHotkeyManager.FormatHotkey(ModifierKeys.None, Key.B));
+            Assert.Equal("", GlobalHotkeyManager.FormatHotkey(ModifierKeys.Shift, Key.B));
 
             var pressed = new[]
             {
@@ -34,7 +35,7 @@ namespace WinBins.Tests
                 (ModifierKeys.Alt, Key.D1),
                 (ModifierKeys.Windows | ModifierKeys.Control, Key.F5),
                 (ModifierKeys.Control | ModifierKeys.Alt, Key.OemPlus),
-                (ModifierKeys.Shift, Key.NumPad7)
+                (ModifierKeys.Alt | ModifierKeys.Shift, Key.NumPad7)
             };
             foreach (var (modifiers, key) in pressed)
             {

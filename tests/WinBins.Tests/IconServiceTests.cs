@@ -56,19 +56,23 @@ namespace WinBins.Tests
             var icons = new IconService(config);
 
             string icoPath = icons.EnsureBinIcoFile(bin);
-            Assert.Equal(Path.Combine(config.IconsFolder, "bin_" + bin.Id + ".ico"), icoPath);
+            Assert.Equal(config.IconsFolder, Path.GetDirectoryName(icoPath));
+            Assert.StartsWith("bin_" + bin.Id + "_", Path.GetFileName(icoPath));
             byte[] ico = File.ReadAllBytes(icoPath);
             // ICONDIR: reserved 0, type 1 (icon), six sizes.
             Assert.Equal(new byte[] { 0, 0, 1, 0, 6, 0 }, ico.Take(6).ToArray());
 
-            // The file is written again only once the icon changed.
+            // The file is written again only once the icon changed, then under a new name, since
+            // Explorer caches icons by path; the old file goes.
             var old = new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             File.SetLastWriteTimeUtc(icoPath, old);
-            icons.EnsureBinIcoFile(bin);
+            Assert.Equal(icoPath, icons.EnsureBinIcoFile(bin));
             Assert.Equal(old, File.GetLastWriteTimeUtc(icoPath));
             bin.IconRevision++;
-            icons.EnsureBinIcoFile(bin);
-            Assert.NotEqual(old, File.GetLastWriteTimeUtc(icoPath));
+            string changed = icons.EnsureBinIcoFile(bin);
+            Assert.NotEqual(icoPath, changed);
+            Assert.True(File.Exists(changed));
+            Assert.False(File.Exists(icoPath));
 
             string archive = Path.Combine(ConfigServiceTests.NewFolder(), "backup.bins");
             Assert.True(BackupSyncService.ExportBackupArchive(config, archive, out string error), error);
