@@ -339,8 +339,13 @@ namespace WinBins
             };
 
             // The manager saves without telling App, so each save (a bin created, renamed or
-            // deleted, a profile switched) rebuilds the tray's bin and profile entries.
-            _configService!.ConfigChanged += () => Dispatcher.BeginInvoke(new Action(RebuildTrayMenu));
+            // deleted, a profile switched) rebuilds the tray's bin and profile entries and
+            // re-registers the hotkeys, so a deleted or changed bin keeps no old combination.
+            _configService!.ConfigChanged += () => Dispatcher.BeginInvoke(new Action(() =>
+            {
+                RebuildTrayMenu();
+                _hotkeyManager?.SyncHotkeys(_configService.Current?.Bins, _configService.Current?.GlobalSearchHotkey);
+            }));
             RebuildTrayMenu();
         }
 

@@ -151,14 +151,14 @@ namespace WinBins.Services
         /// <summary>
         /// Path of IconsFolder\bin_&lt;id&gt;_&lt;hash of the icon signature&gt;.ico, written with every
         /// size in IcoSizes when missing. Explorer caches icons by path, so a changed icon gets a
-        /// new file, which the shortcuts and pins are then pointed at; the bin's older files are
-        /// deleted. A failed write still returns the path.
+        /// new file, which the shortcuts and pins are then pointed at; the bin's older files stay,
+        /// since an exported shortcut or a jump list may still point at them. A failed write still
+        /// returns the path.
         /// </summary>
         public string EnsureBinIcoFile(BinGroup bin)
         {
             string iconsFolder = _configService.IconsFolder;
-            string prefix = "bin_" + bin.Id + "_";
-            string icoPath = Path.Combine(iconsFolder, prefix + ComputeIconSignature(bin).GetHashCode().ToString("x8") + ".ico");
+            string icoPath = Path.Combine(iconsFolder, "bin_" + bin.Id + "_" + ComputeIconSignature(bin).GetHashCode().ToString("x8") + ".ico");
             if (File.Exists(icoPath))
                 return icoPath;
 
@@ -166,11 +166,6 @@ namespace WinBins.Services
             {
                 Directory.CreateDirectory(iconsFolder);
                 File.WriteAllBytes(icoPath, BuildIcoFile(bin));
-                foreach (string old in Directory.GetFiles(iconsFolder, prefix + "*.ico"))
-                {
-                    if (!string.Equals(old, icoPath, StringComparison.OrdinalIgnoreCase))
-                        File.Delete(old);
-                }
             }
             catch { }
             return icoPath;
@@ -761,8 +756,9 @@ namespace WinBins.Services
                 if (href == null || rel.IndexOf("icon", StringComparison.OrdinalIgnoreCase) < 0) continue;
                 if (!Uri.TryCreate(pageUri, href, out Uri iconUri)) continue;
 
-                Match declared = Regex.Match(sizes, @"\d{1,4}");
-                int pixels = declared.Success ? int.Parse(declared.Value)
+                // An entry may declare several sizes ("16x16 32x32 192x192"); its largest counts.
+                MatchCollection declared = Regex.Matches(sizes, @"\d{1,4}");
+                int pixels = declared.Count > 0 ? declared.Cast<Match>().Max(m => int.Parse(m.Value))
                     : rel.IndexOf("apple-touch", StringComparison.OrdinalIgnoreCase) >= 0 ? 180 : 16;
                 found.Add(Tuple.Create(pixels, iconUri));
             }

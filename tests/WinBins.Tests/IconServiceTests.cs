@@ -4,6 +4,9 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
 using WinBins.Models;
 using WinBins.Services;
 using Xunit;
@@ -63,7 +66,7 @@ namespace WinBins.Tests
             Assert.Equal(new byte[] { 0, 0, 1, 0, 6, 0 }, ico.Take(6).ToArray());
 
             // The file is written again only once the icon changed, then under a new name, since
-            // Explorer caches icons by path; the old file goes.
+            // Explorer caches icons by path; the old file stays for the shortcuts that use it.
             var old = new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             File.SetLastWriteTimeUtc(icoPath, old);
             Assert.Equal(icoPath, icons.EnsureBinIcoFile(bin));
@@ -72,7 +75,7 @@ namespace WinBins.Tests
             string changed = icons.EnsureBinIcoFile(bin);
             Assert.NotEqual(icoPath, changed);
             Assert.True(File.Exists(changed));
-            Assert.False(File.Exists(icoPath));
+            Assert.True(File.Exists(icoPath));
 
             string archive = Path.Combine(ConfigServiceTests.NewFolder(), "backup.bins");
             Assert.True(BackupSyncService.ExportBackupArchive(config, archive, out string error), error);
@@ -80,6 +83,48 @@ namespace WinBins.Tests
             {
                 Assert.Contains(zip.Entries, e => e.FullName == "Icons/logo.png");
                 Assert.DoesNotContain(zip.Entries, e => e.Name.StartsWith("bin_", StringComparison.Ordinal));
+            }
+        }
+
+        [Fact]
+        public void FaviconFetchTakesTheLargestDeclaredIcon()
+        {
+            var config = new ConfigService(ConfigServiceTests.NewFolder());
+            config.Load();
+            string page = "http://127.0.0.1:" + UpdateCheckTests.FreePort() + "/";
+            using (var server = new HttpListener())
+            {
+                server.Prefixes.Add(page);
+                server.Start();
+                // The first link's largest size is 192 px, more than the second link's 64 px.
+                Task.Run(() =>
+                {
+                    while (server.IsListening)
+                    {
+                        HttpListenerContext context = server.GetContext();
+                        string path = context.Request.Url.AbsolutePath;
+                        byte[] body = Encoding.UTF8.GetBytes("<link rel=\"icon\" sizes=\"16x16 32x32 192x192\" href=\"/a.png\"><link rel=\"icon\" sizes=\"64x64\" href=\"/b.png\">");
+                        if (path != "/")
+                        {
+                            using (var bitmap = new Bitmap(path == "/a.png" ? 192 : 64, 16))
+                            using (var png = new MemoryStream())
+                            {
+                                bitmap.Save(png, ImageFormat.Png);
+                                body = png.ToArray();
+                            }
+                        }
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                });
+
+                var saved = new TaskCompletionSource<string>();
+                new IconService(config).TryFetchWebsiteFaviconAsync(new BinItem { TargetPath = page, Kind = BinItemKind.WebUrl }, saved.SetResult);
+                Assert.True(saved.Task.Wait(20000));
+                using (var icon = new Bitmap(saved.Task.Result))
+                {
+                    Assert.Equal(192, icon.Width);
+                }
             }
         }
     }
