@@ -478,11 +478,13 @@ namespace WinBins.Services
                 req.AllowAutoRedirect = true;
 
                 // Cancelling the token aborts the request, so Dispose does not wait out the
-                // 3.5-second timeout.
+                // 3.5-second timeout. The asynchronous call ignores req.Timeout, so a one-shot
+                // timer aborts it when the timeout passes.
                 using (token.Register(() =>
                 {
                     try { req.Abort(); } catch { }
                 }))
+                using (new Timer(_ => { try { req.Abort(); } catch { } }, null, RequestTimeoutMs, Timeout.Infinite))
                 using (var res = (HttpWebResponse)await req.GetResponseAsync().ConfigureAwait(false))
                 {
                     var code = (int)res.StatusCode;

@@ -33,8 +33,13 @@ namespace WinBins.Services
             try
             {
                 // The configuration is flushed first so config.json matches the settings in
-                // memory; no auto-backup snapshot is made for an export.
-                configService.Save(createAutoBackupSnapshot: false);
+                // memory; no auto-backup snapshot is made for an export, and none is written when
+                // the flush fails.
+                if (!configService.Save(createAutoBackupSnapshot: false))
+                {
+                    error = "Could not save the configuration to " + configService.ConfigFilePath + ".";
+                    return false;
+                }
                 string parent = Path.GetDirectoryName(destinationBinsFilePath);
                 if (!string.IsNullOrEmpty(parent))
                     Directory.CreateDirectory(parent);

@@ -275,17 +275,22 @@ namespace WinBins.Services
             return Current;
         }
 
-        public void Save(bool notify = true, bool createAutoBackupSnapshot = true)
+        /// <summary>
+        /// Returns false when config.json could not be written. Current, the Run entry, the
+        /// Explorer menu and ConfigChanged still follow the in-memory state.
+        /// </summary>
+        public bool Save(bool notify = true, bool createAutoBackupSnapshot = true)
         {
             if (Current == null)
             {
-                return;
+                return false;
             }
 
             // Defaults are applied before the snapshot and write so the saved file is always
             // complete.
             Current.EnsureDefaults();
 
+            bool saved = false;
             try
             {
                 if (createAutoBackupSnapshot && File.Exists(ConfigFilePath))
@@ -310,6 +315,7 @@ namespace WinBins.Services
                     File.Delete(ConfigFilePath);
                 }
                 File.Move(tempPath, ConfigFilePath);
+                saved = true;
             }
             catch
             {
@@ -324,6 +330,7 @@ namespace WinBins.Services
             {
                 ConfigChanged?.Invoke();
             }
+            return saved;
         }
 
         /// <summary>

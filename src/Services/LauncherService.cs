@@ -661,7 +661,7 @@ namespace WinBins.Services
             // and stops there.
             if (toLaunch.Count == 0 && !string.IsNullOrWhiteSpace(bin.LiveFolderPath))
             {
-                string path = Environment.ExpandEnvironmentVariables(bin.LiveFolderPath.Trim());
+                string path = Environment.ExpandEnvironmentVariables(bin.LiveFolderPath.Trim().Trim('"'));
                 if (Directory.Exists(path))
                 {
                     try
@@ -810,7 +810,8 @@ namespace WinBins.Services
                 {
                     FileName = executable,
                     Arguments = arguments,
-                    UseShellExecute = true
+                    UseShellExecute = true,
+                    Verb = item.RunAsAdmin ? "runas" : string.Empty
                 };
 
                 if (!string.IsNullOrWhiteSpace(workingDir) && Directory.Exists(workingDir))
@@ -820,6 +821,11 @@ namespace WinBins.Services
 
                 Process.Start(psi);
                 return true;
+            }
+            catch (Win32Exception ex) when (ex.NativeErrorCode == 1223)
+            {
+                // A declined elevation prompt is a cancel, as in LaunchItem, not an error.
+                return false;
             }
             catch (Exception ex)
             {

@@ -683,12 +683,15 @@ namespace WinBins.Services
 
                         if (!stillEligibleTarget)
                         {
-                            // Cloaked windows are dropped from the set without AddTab; if they
-                            // uncloak later they rely on the taskbar to re-add them.
-                            if (!Win32Interop.IsWindowCloaked(hidden))
+                            // A cloaked window (another virtual desktop, for one) cannot be
+                            // judged as a target, so it stays in the set until it uncloaks and is
+                            // checked again; the taskbar does not re-add a deleted tab by itself.
+                            if (Win32Interop.IsWindowCloaked(hidden))
                             {
-                                try { _taskbarList!.AddTab(hidden); } catch { }
+                                continue;
                             }
+
+                            try { _taskbarList!.AddTab(hidden); } catch { }
 
                             _hiddenHwnds.Remove(hidden);
                             hiddenSetChanged = true;
@@ -698,8 +701,8 @@ namespace WinBins.Services
                     }
                 }
 
-                // With targets gone, every hidden window was given back above, so enumeration is
-                // skipped.
+                // With targets gone, every hidden window that is not cloaked was given back above,
+                // so enumeration is skipped.
                 if (!anyCandidatesOrHidden)
                 {
                     if (fgChangedForPeek || hiddenSetChanged || forceReassert)
@@ -1496,10 +1499,12 @@ namespace WinBins.Services
 
             if (_taskbarList != null || EnsureTaskbarListReady(out _))
             {
-                // Snapshot iteration so the set can change safely meanwhile.
+                // Snapshot iteration so the set can change safely meanwhile. Cloaked windows, such
+                // as those on another virtual desktop, get their tab back too, since nothing tracks
+                // them after the set is cleared.
                 foreach (nint hwnd in _hiddenHwnds.ToList())
                 {
-                    if (!Win32Interop.IsWindow(hwnd) || !Win32Interop.IsWindowVisible(hwnd) || Win32Interop.IsWindowCloaked(hwnd))
+                    if (!Win32Interop.IsWindow(hwnd) || !Win32Interop.IsWindowVisible(hwnd))
                         continue;
 
                     try

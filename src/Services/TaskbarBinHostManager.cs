@@ -789,9 +789,9 @@ namespace WinBins.Services
                             if (!_cachedButtonElements.TryGetValue(id, out AutomationElement el) || el == null)
                             {
                                 // Returning inside the try still runs the finally, which clears
-                                // _fastRefreshingRects. The full scan is started from the pool
-                                // thread here.
-                                CaptureTaskbarOrderAsync(forceRectScan: true);
+                                // _fastRefreshingRects. The full scan is started on the dispatcher,
+                                // which owns the pinned set, the config and the scanning flag.
+                                _dispatcher.BeginInvoke(new Action(() => CaptureTaskbarOrderAsync(forceRectScan: true)));
                                 return;
                             }
                             workItems.Add(Tuple.Create(id, el));
@@ -811,7 +811,7 @@ namespace WinBins.Services
                                 || r.Width < 12 || r.Height < 12)
                             {
                                 lock (_buttonRectsLock) { _cachedButtonElements.Remove(wi.Item1); }
-                                CaptureTaskbarOrderAsync(forceRectScan: true);
+                                _dispatcher.BeginInvoke(new Action(() => CaptureTaskbarOrderAsync(forceRectScan: true)));
                                 return;
                             }
                             fresh[wi.Item1] = r;
@@ -819,7 +819,7 @@ namespace WinBins.Services
                         catch
                         {
                             lock (_buttonRectsLock) { _cachedButtonElements.Remove(wi.Item1); }
-                            CaptureTaskbarOrderAsync(forceRectScan: true);
+                            _dispatcher.BeginInvoke(new Action(() => CaptureTaskbarOrderAsync(forceRectScan: true)));
                             return;
                         }
                     }

@@ -237,17 +237,19 @@ namespace WinBins.Services
                             payload = ms.ToArray();
                         }
                     }
-                }
 
-                // Same temporary-file swap as the analytics state, so a crash leaves either the
-                // old file or the new one in place.
-                var tmp = _stateFilePath + ".tmp";
-                File.WriteAllBytes(tmp, payload);
-                if (File.Exists(_stateFilePath))
-                {
-                    File.Delete(_stateFilePath);
+                    // Same temporary-file swap as the analytics state, so a crash leaves either the
+                    // old file or the new one in place. It stays under the lock, since the timer's
+                    // check and a manual one both save through the one temporary file and the
+                    // newer state must be the one written last.
+                    var tmp = _stateFilePath + ".tmp";
+                    File.WriteAllBytes(tmp, payload);
+                    if (File.Exists(_stateFilePath))
+                    {
+                        File.Delete(_stateFilePath);
+                    }
+                    File.Move(tmp, _stateFilePath);
                 }
-                File.Move(tmp, _stateFilePath);
             }
             catch
             {

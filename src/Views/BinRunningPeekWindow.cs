@@ -99,7 +99,8 @@ namespace WinBins.Views
             _themeChangedHandler = () =>
             {
                 // Theme change events may come from another thread, so the work is marshalled to
-                // the dispatcher. Rows are rebuilt only while a bin is shown.
+                // the dispatcher. Rows, and the live thumbnails that the rebuild releases, are
+                // rebuilt only while a bin is shown.
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
                     IntPtr hwnd = new WindowInteropHelper(this).Handle;
@@ -110,6 +111,7 @@ namespace WinBins.Views
                     if (IsVisible && _currentBin != null)
                     {
                         RebuildRows();
+                        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(SyncDwmThumbnails));
                     }
                 }));
             };

@@ -51,8 +51,8 @@ namespace WinBins.Views
             bool hasClose = !string.IsNullOrEmpty(closeButtonText);
 
             // This is a preview handler, so it runs before any focused button sees the key. Enter
-            // returns true even when the close button has focus, and it does so in the one-button
-            // message form too.
+            // returns true, also in the one-button message form, unless a button has focus: that
+            // button then takes Enter as its own click, so a focused Cancel cancels.
             this.PreviewKeyDown += (s, e) =>
             {
                 if (e.Key == Key.Escape)
@@ -63,7 +63,7 @@ namespace WinBins.Views
                     this.Close();
                     e.Handled = true;
                 }
-                else if (e.Key == Key.Return)
+                else if (e.Key == Key.Return && !(Keyboard.FocusedElement is Button))
                 {
                     this.DialogResult = true;
                     this.Close();

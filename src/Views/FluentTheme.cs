@@ -321,16 +321,25 @@ public static class FluentTheme
     /// <summary>
     /// Replaces the default wheel step with a smaller fixed step for every ScrollViewer that uses
     /// the implicit style. Shift is left to default handling so horizontal scrolling keeps working,
-    /// and an event that is already handled, or has zero delta, is not changed.
+    /// and an event that is already handled, or has zero delta, is not changed. A viewer that
+    /// scrolls by items keeps the default step, since its offsets are not pixels.
     /// </summary>
     private static void OnScrollViewerPreviewMouseWheel(object sender, System.Windows.Input.MouseWheelEventArgs e)
     {
         if (e.Handled || e.Delta == 0) return;
         if ((System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Shift) != 0) return;
 
+        // The preview tunnels from the outermost viewer in, so a viewer leaves the wheel to a
+        // scrollable viewer nested under the pointer.
+        for (var node = e.OriginalSource as DependencyObject; node != null && node != sender;
+             node = node is Visual ? VisualTreeHelper.GetParent(node) : LogicalTreeHelper.GetParent(node))
+        {
+            if (node is ScrollViewer inner && inner.ScrollableHeight > 0) return;
+        }
+
         // A viewer with nothing to scroll vertically leaves the event unhandled, so it bubbles on
         // and an outer ScrollViewer can scroll instead.
-        if (sender is ScrollViewer scrollViewer && scrollViewer.ScrollableHeight > 0)
+        if (sender is ScrollViewer scrollViewer && scrollViewer.ScrollableHeight > 0 && !scrollViewer.CanContentScroll)
         {
             // Natural mouse wheel delta (+120 per notch step is upward). We scroll 0.22 pixel per delta tick (approx 26 pixels per notch).
             double scrollAmount = -e.Delta * 0.22;
@@ -346,7 +355,8 @@ public static class FluentTheme
     private static Style CreateWin11ScrollBarStyle()
     {
         // Parsed from a XAML string because a Track with its parts needs the PART_Track name that
-        // ScrollBar looks up. IsDirectionReversed keeps the thumb at the top when the offset is 0.
+        // ScrollBar looks up. IsDirectionReversed keeps the thumb at the top when the offset is 0;
+        // a horizontal bar is 8 pixels high instead of wide and keeps the thumb at the left.
         // The thumb colours are fixed mid-grey values with alpha, so they do not follow theme
         // switches.
         const string xaml = """
@@ -359,10 +369,10 @@ public static class FluentTheme
     <Setter Property='Template'>
         <Setter.Value>
             <ControlTemplate TargetType='{x:Type ScrollBar}'>
-                <Grid Background='Transparent' Width='8'>
+                <Grid Background='Transparent'>
                     <Track x:Name='PART_Track' IsDirectionReversed='True'>
                         <Track.DecreaseRepeatButton>
-                            <RepeatButton Command='ScrollBar.PageUpCommand' Opacity='0' Focusable='False'/>
+                            <RepeatButton x:Name='PageBack' Command='ScrollBar.PageUpCommand' Opacity='0' Focusable='False'/>
                         </Track.DecreaseRepeatButton>
                         <Track.Thumb>
                             <Thumb>
@@ -380,13 +390,28 @@ public static class FluentTheme
                             </Thumb>
                         </Track.Thumb>
                         <Track.IncreaseRepeatButton>
-                            <RepeatButton Command='ScrollBar.PageDownCommand' Opacity='0' Focusable='False'/>
+                            <RepeatButton x:Name='PageForward' Command='ScrollBar.PageDownCommand' Opacity='0' Focusable='False'/>
                         </Track.IncreaseRepeatButton>
                     </Track>
                 </Grid>
+                <ControlTemplate.Triggers>
+                    <Trigger Property='Orientation' Value='Horizontal'>
+                        <Setter TargetName='PART_Track' Property='IsDirectionReversed' Value='False'/>
+                        <Setter TargetName='PageBack' Property='Command' Value='{x:Static ScrollBar.PageLeftCommand}'/>
+                        <Setter TargetName='PageForward' Property='Command' Value='{x:Static ScrollBar.PageRightCommand}'/>
+                    </Trigger>
+                </ControlTemplate.Triggers>
             </ControlTemplate>
         </Setter.Value>
     </Setter>
+    <Style.Triggers>
+        <Trigger Property='Orientation' Value='Horizontal'>
+            <Setter Property='Width' Value='Auto'/>
+            <Setter Property='MinWidth' Value='0'/>
+            <Setter Property='Height' Value='8'/>
+            <Setter Property='MinHeight' Value='8'/>
+        </Trigger>
+    </Style.Triggers>
 </Style>
 """;
         return (Style)XamlReader.Parse(xaml);

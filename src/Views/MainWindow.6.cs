@@ -348,7 +348,9 @@ namespace WinBins.Views
 					if (_configService.RestoreAutoBackupSnapshot(backup.FullName))
 					{
 						// Same reload sequence as SyncEverythingAfterConfigReload except that the
-						// selected bin is left as it was.
+						// selection stays on the restored bin with the same id, when there is one.
+						string selectedId = _selectedBin?.Id;
+						_selectedBin = _configService.Current.Bins?.FirstOrDefault(b => b.Id == selectedId) ?? _configService.Current.Bins?.FirstOrDefault();
 						FluentTheme.ApplyTheme(_configService.Current.ThemeMode, _configService.Current.FlyoutBackdrop, _configService.Current.FlyoutOpacityPercent);
 						_taskbarManager.SyncAllBins();
 						_runningAppsManager?.SyncRunningWindows();

@@ -37,6 +37,11 @@ namespace WinBins.Tests
             Assert.Equal(Path.Combine(target.IconsFolder, "logo.png"), new ConfigService(target.BaseAppDataFolder).Load().Bins[0].CustomIconPath);
             // The config in place before the import was snapshotted before it was overwritten.
             Assert.Contains(target.ListAutoBackupSnapshots(), f => File.ReadAllText(f.FullName).Contains("Essentials"));
+
+            // A config.json that cannot be written fails the export instead of archiving old settings.
+            Directory.CreateDirectory(source.ConfigFilePath + ".tmp");
+            Assert.False(BackupSyncService.ExportBackupArchive(source, archive, out string failedError));
+            Assert.Contains("config.json", failedError);
         }
 
         [Fact]
