@@ -91,7 +91,7 @@ namespace WinBins
         {
             base.OnStartup(e);
 
-            WinBins.Views.FluentTheme.ApplyGlobalResources(this.Resources);
+            FluentTheme.ApplyGlobalResources(this.Resources);
 
             _configService = new ConfigService();
             _configService.Load();
@@ -99,7 +99,7 @@ namespace WinBins
             // Apply the chosen theme + Acrylic (or Mica) backdrop to WPF UI windows.
             if (_configService.Current is not null)
             {
-                WinBins.Views.FluentTheme.ApplyTheme(_configService.Current.ThemeMode,
+                FluentTheme.ApplyTheme(_configService.Current.ThemeMode,
                     _configService.Current.FlyoutBackdrop,
                     _configService.Current.FlyoutOpacityPercent);
 
@@ -292,7 +292,7 @@ namespace WinBins
                 };
             }
 
-            // Restarting the timer debounces: a burst of calls yields one trim, delayDms after the
+            // Restarting the timer debounces: a burst of calls yields one trim, delayMs after the
             // last call. The interval never goes below 500 ms, so a call with 100 waits 500.
             _memoryTrimTimer.Stop();
             _memoryTrimTimer.Interval = TimeSpan.FromMilliseconds(Math.Max(500, delayMs));

@@ -71,14 +71,14 @@ namespace WinBins
 
             for (int i = 0; i < args.Length; i++)
             {
-                string a = args[i] ?? string.Empty;
-                if (string.Equals(a, "--bin", StringComparison.OrdinalIgnoreCase) ||
-                    string.Equals(a, "--open-bin", StringComparison.OrdinalIgnoreCase))
+                string arg = args[i] ?? string.Empty;
+                if (string.Equals(arg, "--bin", StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(arg, "--open-bin", StringComparison.OrdinalIgnoreCase))
                 {
                     if (i + 1 < args.Length)
                         return "OPEN_BIN|" + args[++i] + "|" + launchCursor.X + "|" + launchCursor.Y;
                 }
-                else if (string.Equals(a, "--launch-item", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(arg, "--launch-item", StringComparison.OrdinalIgnoreCase))
                 {
                     if (i + 2 < args.Length)
                     {
@@ -87,17 +87,17 @@ namespace WinBins
                         return "LAUNCH_ITEM|" + binId + "|" + itemId;
                     }
                 }
-                else if (string.Equals(a, "--open-all", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(arg, "--open-all", StringComparison.OrdinalIgnoreCase))
                 {
                     if (i + 1 < args.Length)
                         return "OPEN_ALL|" + args[++i];
                 }
-                else if (string.Equals(a, "--add-item", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(arg, "--add-item", StringComparison.OrdinalIgnoreCase))
                 {
                     if (i + 1 < args.Length)
                         return "ADD_ITEM|" + args[++i];
                 }
-                else if (string.Equals(a, "--add-path", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(arg, "--add-path", StringComparison.OrdinalIgnoreCase))
                 {
                     if (i + 2 < args.Length)
                     {
@@ -106,39 +106,39 @@ namespace WinBins
                         return "ADD_PATH|" + binId + "|" + path;
                     }
                 }
-                else if (string.Equals(a, "--profile", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(arg, "--profile", StringComparison.OrdinalIgnoreCase))
                 {
                     if (i + 1 < args.Length)
                         return "SWITCH_PROFILE|" + args[++i];
                 }
-                else if (string.Equals(a, "--flyout-options", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(arg, "--flyout-options", StringComparison.OrdinalIgnoreCase))
                 {
                     if (i + 1 < args.Length)
                         return "FLYOUT_OPTIONS|" + args[++i];
                 }
-                else if (string.Equals(a, "--customize", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(arg, "--customize", StringComparison.OrdinalIgnoreCase))
                 {
                     if (i + 1 < args.Length)
                         return "CUSTOMIZE_BIN|" + args[++i];
                 }
-                else if (string.Equals(a, "--new-bin", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(arg, "--new-bin", StringComparison.OrdinalIgnoreCase))
                 {
                     return "NEW_BIN";
                 }
-                else if (string.Equals(a, "--search", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(arg, "--search", StringComparison.OrdinalIgnoreCase))
                 {
                     return "OPEN_SEARCH";
                 }
-                else if (string.Equals(a, "--settings", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(arg, "--settings", StringComparison.OrdinalIgnoreCase))
                 {
                     return "SHOW_SETTINGS";
                 }
-                else if (string.Equals(a, "--background", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(arg, "--background", StringComparison.OrdinalIgnoreCase))
                 {
                     background = true;
                 }
-                else if (string.Equals(a, "--quit", StringComparison.OrdinalIgnoreCase) ||
-                         string.Equals(a, "--exit", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(arg, "--quit", StringComparison.OrdinalIgnoreCase) ||
+                         string.Equals(arg, "--exit", StringComparison.OrdinalIgnoreCase))
                 {
                     requestQuit = true;
                 }

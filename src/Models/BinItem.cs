@@ -116,15 +116,15 @@ namespace WinBins.Models
 
         public static BinItemKind DetectKind(string path)
         {
-            string text = (path ?? string.Empty).Trim();
-            if (IsSystemCommand(text)) return BinItemKind.SystemCommand;
-            if (IsSnippet(text)) return BinItemKind.Snippet;
-            if (IsSubBin(text)) return BinItemKind.SubBin;
-            if (IsWebUrl(text)) return BinItemKind.WebUrl;
-            if (IsPackagedApp(text)) return BinItemKind.PackagedApp;
+            string trimmedPath = (path ?? string.Empty).Trim();
+            if (IsSystemCommand(trimmedPath)) return BinItemKind.SystemCommand;
+            if (IsSnippet(trimmedPath)) return BinItemKind.Snippet;
+            if (IsSubBin(trimmedPath)) return BinItemKind.SubBin;
+            if (IsWebUrl(trimmedPath)) return BinItemKind.WebUrl;
+            if (IsPackagedApp(trimmedPath)) return BinItemKind.PackagedApp;
             try
             {
-                if (text.Length > 0 && Directory.Exists(Environment.ExpandEnvironmentVariables(text.Trim('"'))))
+                if (trimmedPath.Length > 0 && Directory.Exists(Environment.ExpandEnvironmentVariables(trimmedPath.Trim('"'))))
                 {
                     return BinItemKind.Folder;
                 }
@@ -141,34 +141,34 @@ namespace WinBins.Models
         /// </summary>
         public static string DeriveDisplayName(string path)
         {
-            string text = (path ?? string.Empty).Trim().Trim('"');
-            if (text.Length == 0 || IsSystemCommand(text) || IsSnippet(text) || IsSubBin(text) || IsPackagedApp(text))
+            string unquotedPath = (path ?? string.Empty).Trim().Trim('"');
+            if (unquotedPath.Length == 0 || IsSystemCommand(unquotedPath) || IsSnippet(unquotedPath) || IsSubBin(unquotedPath) || IsPackagedApp(unquotedPath))
             {
                 return string.Empty;
             }
 
-            if (IsWebUrl(text))
+            if (IsWebUrl(unquotedPath))
             {
-                string host = new Uri(text).Host;
+                string host = new Uri(unquotedPath).Host;
                 return host.StartsWith("www.", StringComparison.OrdinalIgnoreCase) ? host.Substring(4) : host;
             }
 
             try
             {
-                string trimmed = text.TrimEnd('\\', '/');
+                string trimmed = unquotedPath.TrimEnd('\\', '/');
                 if (trimmed.Length == 0 || trimmed.EndsWith(":"))
                 {
-                    return text;
+                    return unquotedPath;
                 }
                 string expanded = Environment.ExpandEnvironmentVariables(trimmed);
                 string name = Directory.Exists(expanded)
                     ? Path.GetFileName(trimmed)
                     : Path.GetFileNameWithoutExtension(trimmed);
-                return string.IsNullOrWhiteSpace(name) ? text : name;
+                return string.IsNullOrWhiteSpace(name) ? unquotedPath : name;
             }
             catch
             {
-                return text;
+                return unquotedPath;
             }
         }
 

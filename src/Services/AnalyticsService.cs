@@ -154,9 +154,8 @@ namespace WinBins.Services
                 var nowUtc = DateTime.UtcNow;
                 var today = GetUtcDateKey(nowUtc);
                 var isoWeek = GetUtcIsoWeekKey(nowUtc);
-                // The same literal appears in the comparison below, the stored value and the
-                // User-Agent; all must change together. "1.5.7" sanitises to "ver-1-5-7".
-                var versionKey = "ver-" + SanitizeKeySegment("1.5.7");
+                // Version "1.5.7" sanitises to "ver-1-5-7".
+                var versionKey = "ver-" + SanitizeKeySegment(AppVersion.Current);
                 bool shouldSendLaunch;
                 bool shouldSendInstall;
                 bool shouldSendVersion;
@@ -177,7 +176,7 @@ namespace WinBins.Services
                     // launch, retrying on later heartbeats until it succeeds.
                     shouldSendLaunch = !_sessionLaunchReported;
                     shouldSendInstall = !_state.InstallReported;
-                    shouldSendVersion = !string.Equals(_state.LastVersionReported, "1.5.7", StringComparison.OrdinalIgnoreCase);
+                    shouldSendVersion = !string.Equals(_state.LastVersionReported, AppVersion.Current, StringComparison.OrdinalIgnoreCase);
                     shouldSendDau = !string.Equals(_state.LastDauDate, today, StringComparison.Ordinal);
                     shouldSendWau = !string.Equals(_state.LastWauWeek, isoWeek, StringComparison.Ordinal);
                     shouldSendLiveFolderFeature = HasAnyLiveFolderBin() && !HasFeatureBeenSentTodayLocked("livefolder", today);
@@ -229,7 +228,7 @@ namespace WinBins.Services
                     {
                         lock (_stateLock)
                         {
-                            _state.LastVersionReported = "1.5.7";
+                            _state.LastVersionReported = AppVersion.Current;
                         }
                         stateDirty = true;
                     }
@@ -472,7 +471,7 @@ namespace WinBins.Services
                 var req = (HttpWebRequest)WebRequest.Create(url);
                 req.Method = "POST";
                 req.ContentLength = 0;
-                req.UserAgent = "WinBins/1.5.7";
+                req.UserAgent = "WinBins/" + AppVersion.Current;
                 req.Timeout = RequestTimeoutMs;
                 req.ReadWriteTimeout = RequestTimeoutMs;
                 req.AllowAutoRedirect = true;
@@ -678,8 +677,7 @@ namespace WinBins.Services
             // Runs of anything other than a-z or 0-9 become one dash, with outer dashes trimmed.
             // For example, " Live Folder! " becomes "live-folder". Input of only symbols gives an
             // empty string.
-            var cleaned = Regex.Replace(lower, "[^a-z0-9]+", "-").Trim('-');
-            return cleaned;
+            return Regex.Replace(lower, "[^a-z0-9]+", "-").Trim('-');
         }
 
         public void Dispose()

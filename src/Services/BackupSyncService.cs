@@ -257,7 +257,7 @@ namespace WinBins.Services
         {
             var result = new UpdateCheckResult
             {
-                CurrentVersion = "1.5.7",
+                CurrentVersion = AppVersion.Current,
                 ReleaseUrl = GitHubRepoUrl + "/releases"
             };
 
@@ -308,7 +308,7 @@ namespace WinBins.Services
                 if (string.IsNullOrWhiteSpace(latestTag))
                 {
                     result.Success = true;
-                    result.LatestVersion = "1.5.7";
+                    result.LatestVersion = AppVersion.Current;
                     result.IsUpdateAvailable = false;
                     return result;
                 }
@@ -321,7 +321,7 @@ namespace WinBins.Services
                 Version remoteVersion;
                 Version currentVersion;
                 if (Version.TryParse(NormalizeToFourPartVersion(remoteNormalized), out remoteVersion) &&
-                    Version.TryParse(NormalizeToFourPartVersion("1.5.7"), out currentVersion))
+                    Version.TryParse(NormalizeToFourPartVersion(AppVersion.Current), out currentVersion))
                 {
                     result.IsUpdateAvailable = remoteVersion > currentVersion;
                 }
@@ -331,7 +331,7 @@ namespace WinBins.Services
                     // the current version is treated as an update.
                     result.IsUpdateAvailable = !string.Equals(
                         remoteNormalized,
-                        "1.5.7",
+                        AppVersion.Current,
                         StringComparison.OrdinalIgnoreCase);
                 }
 
@@ -354,7 +354,7 @@ namespace WinBins.Services
                 var request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "GET";
                 // The API rejects requests that carry no User-Agent, so one is always sent.
-                request.UserAgent = "WinBins/1.5.7";
+                request.UserAgent = "WinBins/" + AppVersion.Current;
                 request.Accept = "application/vnd.github+json";
                 // Both the connection timeout and the read timeout are 6000 ms, capping how long
                 // each request can wait on the network.
@@ -401,7 +401,7 @@ namespace WinBins.Services
         private static string NormalizeVersionString(string raw)
         {
             if (string.IsNullOrWhiteSpace(raw))
-                return "1.5.7";
+                return AppVersion.Current;
             string cleaned = raw.Trim();
             if (cleaned.StartsWith("v", StringComparison.OrdinalIgnoreCase))
                 cleaned = cleaned.Substring(1).Trim();
@@ -411,11 +411,11 @@ namespace WinBins.Services
             return cleaned;
         }
 
-        private static string NormalizeToFourPartVersion(string v)
+        private static string NormalizeToFourPartVersion(string version)
         {
-            if (string.IsNullOrWhiteSpace(v))
+            if (string.IsNullOrWhiteSpace(version))
                 return "0.0.0.0";
-            string[] parts = v.Split('.');
+            string[] parts = version.Split('.');
             var normalized = new List<string>(4);
             for (int i = 0; i < 4; i++)
             {

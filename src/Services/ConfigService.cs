@@ -563,13 +563,13 @@ namespace WinBins.Services
         /// Adds nothing when the path is missing, so the starter bin may hold fewer items than
         /// listed.
         /// </summary>
-        private static void TryAddStarterItem(List<BinItem> list, string name, string path)
+        private static void TryAddStarterItem(List<BinItem> items, string name, string path)
         {
             if (File.Exists(path) || Directory.Exists(path))
             {
                 BinItem item = BinItem.FromPath(path);
                 item.Name = name;
-                list.Add(item);
+                items.Add(item);
             }
         }
     }

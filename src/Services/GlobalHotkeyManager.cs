@@ -76,7 +76,7 @@ namespace WinBins.Services
             if ((modifiers & ModifierKeys.Alt) != 0) parts.Add("Alt");
             if ((modifiers & ModifierKeys.Shift) != 0) parts.Add("Shift");
             if ((modifiers & ModifierKeys.Windows) != 0) parts.Add("Win");
-            parts.Add(key >= Key.D0 && key <= Key.D9 ? ((int)(key - Key.D0)).ToString() : key.ToString());
+            parts.Add(key >= Key.D0 && key <= Key.D9 ? (key - Key.D0).ToString() : key.ToString());
             return string.Join("+", parts);
         }
 

@@ -12,8 +12,7 @@ using WinBins.Models;
 namespace WinBins.Services
 {
     /// <summary>
-    /// Layer-1 of the hide-running-apps-taskbar feature:
-    /// hides visible top-level windows of processes owned by a hide-enabled Bin's items from
+    /// Hides visible top-level windows of processes owned by a hide-enabled Bin's items from
     /// the Windows taskbar via ITaskbarList (DeleteTab), and restores them when they are no longer
     /// targeted or when the manager shuts down (DeleteTab <-> AddTab).
     /// </summary>
@@ -581,13 +580,11 @@ namespace WinBins.Services
                     }
                 }
 
-                // This value is whether any target exists; the name overstates it, since hidden
-                // windows are checked separately below.
-                bool anyCandidatesOrHidden = targetFullPaths.Count > 0
-                                             || targetFileNames.Count > 0
-                                             || targetPackagePrefixes.Count > 0
-                                             || hideExplorerWindows;
-                EnsureKeyboardHookState(anyCandidatesOrHidden);
+                bool hasTargets = targetFullPaths.Count > 0
+                                  || targetFileNames.Count > 0
+                                  || targetPackagePrefixes.Count > 0
+                                  || hideExplorerWindows;
+                EnsureKeyboardHookState(hasTargets);
 
                 nint fgPeek = Win32Interop.GetForegroundWindow();
                 bool fgChangedForPeek = fgPeek != _lastNotifiedFgHwnd;
@@ -595,7 +592,7 @@ namespace WinBins.Services
                 // With no targets and nothing hidden, no taskbar work is needed; the event still
                 // fires on a foreground change so running views can refresh their foreground
                 // state.
-                if (!anyCandidatesOrHidden && _hiddenHwnds.Count == 0)
+                if (!hasTargets && _hiddenHwnds.Count == 0)
                 {
                     if (fgChangedForPeek || forceReassert)
                     {
@@ -610,7 +607,7 @@ namespace WinBins.Services
                 // the guard stays stuck until Alt-Up and our re-sync gets shortcutted.
                 if (_switcherRestoreActive)
                 {
-                    if (!anyCandidatesOrHidden)
+                    if (!hasTargets)
                     {
                         _switcherRestoreActive = false;
                         _switcherEndTimer?.Stop();
@@ -668,7 +665,7 @@ namespace WinBins.Services
                         }
 
                         bool stillEligibleTarget = false;
-                        if (anyCandidatesOrHidden
+                        if (hasTargets
                             && IsTaskbarEligibleAppWindow(hidden, _currentPid, out uint pidHidden, out string clsHidden)
                             && TryGetWindowProcessExe(hidden, pidHidden, pidExeCache, out string exeHiddenWindow))
                         {
@@ -703,7 +700,7 @@ namespace WinBins.Services
 
                 // With targets gone, every hidden window that is not cloaked was given back above,
                 // so enumeration is skipped.
-                if (!anyCandidatesOrHidden)
+                if (!hasTargets)
                 {
                     if (fgChangedForPeek || hiddenSetChanged || forceReassert)
                     {
@@ -1035,13 +1032,13 @@ namespace WinBins.Services
                 if (candidate.Windows.Count == 0)
                     continue;
 
-                if (!result.TryGetValue(candidate.BinId, out var list))
+                if (!result.TryGetValue(candidate.BinId, out var binSummaries))
                 {
-                    list = new List<BinRunningAppSummary>();
-                    result[candidate.BinId] = list;
+                    binSummaries = new List<BinRunningAppSummary>();
+                    result[candidate.BinId] = binSummaries;
                 }
 
-                list.Add(new BinRunningAppSummary
+                binSummaries.Add(new BinRunningAppSummary
                 {
                     Item = candidate.Item,
                     Windows = candidate.Windows,
@@ -1410,10 +1407,10 @@ namespace WinBins.Services
             if (Win32Interop.IsWindowCloaked(hwnd))
                 return false;
 
-            long ex = Win32Interop.GetWindowLongPtrW(hwnd, Win32Interop.GWL_EXSTYLE).ToInt64();
-            bool explicitAppWindow = (ex & Win32Interop.WS_EX_APPWINDOW) != 0;
+            long exStyle = Win32Interop.GetWindowLongPtrW(hwnd, Win32Interop.GWL_EXSTYLE).ToInt64();
+            bool explicitAppWindow = (exStyle & Win32Interop.WS_EX_APPWINDOW) != 0;
             // Tool windows never get a taskbar button unless WS_EX_APPWINDOW forces one.
-            if ((ex & Win32Interop.WS_EX_TOOLWINDOW) != 0 && !explicitAppWindow)
+            if ((exStyle & Win32Interop.WS_EX_TOOLWINDOW) != 0 && !explicitAppWindow)
                 return false;
 
             // Owner-only windows are usually secondary helpers unless explicitly taskbar-forced.

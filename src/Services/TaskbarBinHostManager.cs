@@ -365,9 +365,9 @@ namespace WinBins.Services
             try
             {
                 string icoPath = _iconService.EnsureBinIcoFile(bin);
-                string bdu = ShortcutService.ResolveActiveAppUserModelId(bin);
-                ShortcutService.SyncStartMenuAndPinnedShortcuts(bin, icoPath, bdu);
-                JumpListService.SyncBinJumpList(_configService, _iconService, bin, bdu);
+                string aumid = ShortcutService.ResolveActiveAppUserModelId(bin);
+                ShortcutService.SyncStartMenuAndPinnedShortcuts(bin, icoPath, aumid);
+                JumpListService.SyncBinJumpList(_configService, _iconService, bin, aumid);
             }
             finally
             {
@@ -899,9 +899,9 @@ namespace WinBins.Services
                     {
                         lock (_buttonRectsLock)
                         {
-                            // Only a result with at least two matches replaces the caches. With
-                            // one or none the reader returns null, and the old rects stay until a
-                            // later scan succeeds.
+                            // The reader never leaves foundRects null, so every finished scan
+                            // replaces the caches, also one that matched a single button or none;
+                            // only the order needs at least two matches.
                             _cachedButtonRects = foundRects;
                             _cachedButtonElements = foundElements ?? new Dictionary<string, AutomationElement>(StringComparer.OrdinalIgnoreCase);
                             _lastButtonRectScanTick = Environment.TickCount;
@@ -1034,8 +1034,8 @@ namespace WinBins.Services
                 catch { }
             }
 
-            // When null is returned the caller keeps the previous caches, so a single visible bin
-            // never refreshes its rect through this path.
+            // Null only means there is no order to apply. The out dictionaries still hold the single
+            // button found, or none, and the callers store them as the new caches.
             if (detected.Count < 2)
                 return null;
 

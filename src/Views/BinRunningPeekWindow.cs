@@ -379,7 +379,7 @@ namespace WinBins.Views
                 // non-zero handle.
                 if (hr == 0 && hThumb != IntPtr.Zero)
                 {
-                    _activeThumbnails.Add(Tuple.Create(hThumb, (IntPtr)hWndSrc, host));
+                    _activeThumbnails.Add(Tuple.Create(hThumb, hWndSrc, host));
                 }
             }
 
@@ -627,7 +627,7 @@ namespace WinBins.Views
             closeBtn.MouseEnter += (_, __) =>
             {
                 closeBtn.Opacity = 1.0;
-                closeBtn.Background = FluentTheme.BrushFromHex("#CC" + "C42B1C".Replace(" ", ""));
+                closeBtn.Background = FluentTheme.BrushFromHex("#CCC42B1C");
                 closeIcon.Foreground = Brushes.White;
             };
             closeBtn.MouseLeave += (_, __) =>
@@ -936,12 +936,12 @@ namespace WinBins.Views
             bool isInside = false;
 
             IntPtr hWndPeek = new WindowInteropHelper(this).Handle;
-            if (hWndPeek != IntPtr.Zero && Win32Interop.GetWindowRect(hWndPeek, out var r))
+            if (hWndPeek != IntPtr.Zero && Win32Interop.GetWindowRect(hWndPeek, out var peekRect))
             {
                 // The hit area is the window rectangle plus a 16 px margin, and 24 px below it.
                 // This bridges the gap between the pop-up and the taskbar button so moving between
                 // them does not start the dismiss countdown.
-                if (pt.X >= r.Left - 16 && pt.X <= r.Right + 16 && pt.Y >= r.Top - 16 && pt.Y <= r.Bottom + 24)
+                if (pt.X >= peekRect.Left - 16 && pt.X <= peekRect.Right + 16 && pt.Y >= peekRect.Top - 16 && pt.Y <= peekRect.Bottom + 24)
                 {
                     isInside = true;
                 }
@@ -1005,8 +1005,8 @@ namespace WinBins.Views
         /// </summary>
         private void PositionAboveAnchor(System.Drawing.Point anchorPx)
         {
-            IntPtr hWndSrc = new WindowInteropHelper(this).Handle;
-            uint dpi = hWndSrc != IntPtr.Zero ? Win32Interop.GetDpiForWindow(hWndSrc) : 96u;
+            IntPtr hWndPeek = new WindowInteropHelper(this).Handle;
+            uint dpi = hWndPeek != IntPtr.Zero ? Win32Interop.GetDpiForWindow(hWndPeek) : 96u;
             if (dpi == 0) dpi = 96u;
             double dpiScale = dpi / 96.0;
 
@@ -1053,11 +1053,11 @@ namespace WinBins.Views
             if (top < work.Top + 12) top = work.Top + 12;
             if (top + popupHeightPx > work.Bottom - 10) top = Math.Max(work.Top + 12, work.Bottom - popupHeightPx - 10);
 
-            if (hWndSrc != IntPtr.Zero)
+            if (hWndPeek != IntPtr.Zero)
             {
                 // SetWindowPos takes physical pixels directly, which avoids WPF DIP rounding on
                 // monitors with different DPI. NOACTIVATE keeps focus where it was.
-                Win32Interop.SetWindowPos(hWndSrc, Win32Interop.HWND_TOPMOST,
+                Win32Interop.SetWindowPos(hWndPeek, Win32Interop.HWND_TOPMOST,
                     left, top, 0, 0,
                     Win32Interop.SWP_NOSIZE | Win32Interop.SWP_NOACTIVATE | Win32Interop.SWP_SHOWWINDOW);
             }

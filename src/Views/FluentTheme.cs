@@ -287,8 +287,8 @@ public static class FluentTheme
             {
                 // The default 0 covers the case where the key exists without the value, which also
                 // gives dark mode.
-                var val = key.GetValue("AppsUseLightTheme", 0);
-                return Convert.ToInt32(val) != 0;
+                var appsUseLightTheme = key.GetValue("AppsUseLightTheme", 0);
+                return Convert.ToInt32(appsUseLightTheme) != 0;
             }
         }
         catch
@@ -297,7 +297,7 @@ public static class FluentTheme
         return false;
     }
 
-    public static void ApplyGlobalResources(System.Windows.ResourceDictionary resources)
+    public static void ApplyGlobalResources(ResourceDictionary resources)
     {
         // A null dictionary is ignored silently.
         if (resources == null) return;
@@ -306,15 +306,15 @@ public static class FluentTheme
         // that type under this dictionary, replacing any earlier implicit style for that type.
         resources[typeof(ScrollBar)] = CreateWin11ScrollBarStyle();
         resources[typeof(ScrollViewer)] = CreateGentleScrollViewerStyle();
-        resources[typeof(System.Windows.Controls.ToolTip)] = CreateWin11ToolTipStyle();
-        resources[typeof(System.Windows.Controls.ContextMenu)] = CreateWin11ContextMenuStyle();
-        resources[typeof(System.Windows.Controls.MenuItem)] = CreateWin11MenuItemStyle();
+        resources[typeof(ToolTip)] = CreateWin11ToolTipStyle();
+        resources[typeof(ContextMenu)] = CreateWin11ContextMenuStyle();
+        resources[typeof(MenuItem)] = CreateWin11MenuItemStyle();
     }
 
     private static Style CreateGentleScrollViewerStyle()
     {
         var style = new Style(typeof(ScrollViewer));
-        style.Setters.Add(new EventSetter(UIElement.PreviewMouseWheelEvent, new System.Windows.Input.MouseWheelEventHandler(OnScrollViewerPreviewMouseWheel)));
+        style.Setters.Add(new EventSetter(UIElement.PreviewMouseWheelEvent, new MouseWheelEventHandler(OnScrollViewerPreviewMouseWheel)));
         return style;
     }
 
@@ -324,10 +324,10 @@ public static class FluentTheme
     /// and an event that is already handled, or has zero delta, is not changed. A viewer that
     /// scrolls by items keeps the default step, since its offsets are not pixels.
     /// </summary>
-    private static void OnScrollViewerPreviewMouseWheel(object sender, System.Windows.Input.MouseWheelEventArgs e)
+    private static void OnScrollViewerPreviewMouseWheel(object sender, MouseWheelEventArgs e)
     {
         if (e.Handled || e.Delta == 0) return;
-        if ((System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Shift) != 0) return;
+        if ((Keyboard.Modifiers & ModifierKeys.Shift) != 0) return;
 
         // The preview tunnels from the outermost viewer in, so a viewer leaves the wheel to a
         // scrollable viewer nested under the pointer.
@@ -419,11 +419,11 @@ public static class FluentTheme
 
     private static Style CreateWin11ToolTipStyle()
     {
-        var style = new Style(typeof(System.Windows.Controls.ToolTip));
+        var style = new Style(typeof(ToolTip));
         
         // The ContentPresenter needs no explicit source because a ControlTemplate presenter binds
         // to the tooltip's Content by default.
-        var template = new ControlTemplate(typeof(System.Windows.Controls.ToolTip));
+        var template = new ControlTemplate(typeof(ToolTip));
         var borderFactory = new FrameworkElementFactory(typeof(Border));
         SetFactoryBrush(borderFactory, Border.BackgroundProperty, FlyoutBg);
         SetFactoryBrush(borderFactory, Border.BorderBrushProperty, SubtleBorder);
@@ -487,7 +487,7 @@ public static class FluentTheme
         // The row keeps a fixed Transparent background so that it receives hit tests across its
         // whole area; the hover trigger swaps it for SubtleHoverBg.
         var menuRowFactory = new FrameworkElementFactory(typeof(Border), "MenuRow");
-        menuRowFactory.SetValue(Border.BackgroundProperty, System.Windows.Media.Brushes.Transparent);
+        menuRowFactory.SetValue(Border.BackgroundProperty, Brushes.Transparent);
         menuRowFactory.SetValue(Border.CornerRadiusProperty, new CornerRadius(5));
         menuRowFactory.SetValue(Border.PaddingProperty, new Thickness(10, 7, 12, 7));
         menuRowFactory.SetValue(Border.MarginProperty, new Thickness(1));
@@ -536,7 +536,7 @@ public static class FluentTheme
         // AllowsTransparency lets the rounded corners of the submenu border show without a
         // rectangular backdrop behind them.
         popupFactory.SetValue(Popup.AllowsTransparencyProperty, true);
-        popupFactory.SetValue(Popup.PlacementProperty, System.Windows.Controls.Primitives.PlacementMode.Right);
+        popupFactory.SetValue(Popup.PlacementProperty, PlacementMode.Right);
         popupFactory.SetValue(Popup.HorizontalOffsetProperty, 2.0);
         popupFactory.SetValue(UIElement.FocusableProperty, false);
         popupFactory.SetValue(Popup.PopupAnimationProperty, PopupAnimation.Fade);
@@ -1084,8 +1084,7 @@ public static class FluentTheme
     /// </summary>
     public static ContextMenu CreateDarkContextMenu()
     {
-        var menu = new ContextMenu();
-        return menu;
+        return new ContextMenu();
     }
 
     public static MenuItem CreateMenuItem(string header, Action onClick, bool isDanger = false, string? iconGlyph = null)

@@ -31,7 +31,7 @@ namespace WinBins.Views
         private readonly TextBox _targetBox;
         private readonly TextBox _argsBox;
 
-        // New / expanded fields
+        // Working directory and section fields
         private readonly TextBox _workDirBox;
         private readonly TextBox _sectionBox;
 
@@ -395,9 +395,9 @@ namespace WinBins.Views
             ApplySegState(_winMinBtn, _winMinTxt, _selectedWindowStyle == BinWindowStyle.Minimized);
         }
 
-        private static void ApplySegState(Border b, TextBlock tb, bool active)
+        private static void ApplySegState(Border border, TextBlock tb, bool active)
         {
-            b.Background = active ? FluentTheme.CardSelectedBg : Brushes.Transparent;
+            border.Background = active ? FluentTheme.CardSelectedBg : Brushes.Transparent;
             tb.Foreground = active ? FluentTheme.TextPrimary : FluentTheme.TextSecondary;
             tb.FontWeight = active ? FontWeights.SemiBold : FontWeights.Normal;
         }

@@ -33,10 +33,10 @@ namespace WinBins.Views
 
             // The pill column has a fixed width of 10, so icons stay aligned whether or not a pill
             // is visible.
-            Grid g = new Grid();
-            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) }); // pill area
-            g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });    // icon
-            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }); // label
+            Grid grid = new Grid();
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) }); // pill area
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });    // icon
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }); // label
 
             // Left rounded-rect active pill.
             pillBorder = new Border
@@ -52,12 +52,12 @@ namespace WinBins.Views
             // The pill starts Hidden, not Collapsed, so it keeps its layout slot and showing it
             // never moves the icon or label.
             Grid.SetColumn(pillBorder, 0);
-            g.Children.Add(pillBorder);
+            grid.Children.Add(pillBorder);
 
             UIElement icon = FluentTheme.CreateFluentIcon(glyph, 14.5, iconBrush);
             icon.SetValue(FrameworkElement.MarginProperty, new Thickness(2, 0, 11, 0));
             Grid.SetColumn(icon, 1);
-            g.Children.Add(icon);
+            grid.Children.Add(icon);
 
             TextBlock label = new TextBlock
             {
@@ -67,8 +67,8 @@ namespace WinBins.Views
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(label, 2);
-            g.Children.Add(label);
-            row.Child = g;
+            grid.Children.Add(label);
+            row.Child = grid;
 
             // Hover feedback is skipped on the active row so its highlight is not overwritten. The
             // comparison uses the current _activePane on every event, not the value at creation
@@ -104,16 +104,16 @@ namespace WinBins.Views
         {
             // Horizontal scrolling is disabled so that wrapping text blocks are measured against
             // the viewport width and actually wrap.
-            ScrollViewer volScroll = new ScrollViewer
+            ScrollViewer scroll = new ScrollViewer
             {
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                 HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
                 Visibility = Visibility.Collapsed
             };
 
-            StackPanel v = new StackPanel { Margin = new Thickness(32, 26, 32, 24) };
+            StackPanel content = new StackPanel { Margin = new Thickness(32, 26, 32, 24) };
 
-            v.Children.Add(new TextBlock
+            content.Children.Add(new TextBlock
             {
                 Text = "Donate",
                 FontFamily = FluentTheme.DisplayFont,
@@ -122,7 +122,7 @@ namespace WinBins.Views
                 Margin = new Thickness(0, 0, 0, 6)
             });
 
-            v.Children.Add(new TextBlock
+            content.Children.Add(new TextBlock
             {
                 Text = "Bins is free to use. If it helps keep your Windows 11 taskbar organized, consider supporting Jordan Ellis's development with a tip.",
                 FontSize = 13,
@@ -132,7 +132,7 @@ namespace WinBins.Views
             });
 
             // Cash App
-            v.Children.Add(CreatePaymentMethodCard(
+            content.Children.Add(CreatePaymentMethodCard(
                 "$",
                 "#00D632",
                 "#1E00D632",
@@ -143,7 +143,7 @@ namespace WinBins.Views
                 true));
 
             // Venmo
-            v.Children.Add(CreatePaymentMethodCard(
+            content.Children.Add(CreatePaymentMethodCard(
                 "V",
                 "#38A8FF",
                 "#1E008CFF",
@@ -154,8 +154,8 @@ namespace WinBins.Views
                 true));
 
             // The page is built once, and every card's handlers capture their own handle and URL.
-            volScroll.Content = v;
-            return volScroll;
+            scroll.Content = content;
+            return scroll;
         }
 
         /// <summary>
@@ -349,9 +349,9 @@ namespace WinBins.Views
             };
             // The mosaic bitmap is wrapped in a using block. ConvertBitmapToBitmapSource has to
             // finish with the GDI bitmap before Dispose runs at the end of the block.
-            using (System.Drawing.Bitmap mosaicBitmap = WinBins.Interop.Win32Interop.CreateGroupMosaicBitmap(null, false, null))
+            using (System.Drawing.Bitmap mosaicBitmap = Win32Interop.CreateGroupMosaicBitmap(null, false, null))
             {
-                Image mosaicImg = new System.Windows.Controls.Image
+                Image mosaicImg = new Image
                 {
                     Source = IconService.ConvertBitmapToBitmapSource(mosaicBitmap)
                 };
@@ -385,7 +385,7 @@ namespace WinBins.Views
                 VerticalAlignment = VerticalAlignment.Center,
                 Child = new TextBlock
                 {
-                    Text = WinBins.AppVersion.Display,
+                    Text = AppVersion.Display,
                     FontSize = 11.5,
                     Foreground = FluentTheme.TextSecondary
                 }

@@ -20,7 +20,7 @@ namespace WinBins.Views
             // Recent mode ignores LiveFolderPath and shows the shell Recent folder. Otherwise the
             // stored path is trimmed and has its environment variables expanded, so a value like
             // %USERPROFILE%\Downloads shows and opens as a real path.
-            string expandedFolder = bin.LiveFolderRecentMode ? System.Environment.GetFolderPath(System.Environment.SpecialFolder.Recent) : System.Environment.ExpandEnvironmentVariables((bin.LiveFolderPath ?? string.Empty).Trim());
+            string expandedFolder = bin.LiveFolderRecentMode ? Environment.GetFolderPath(Environment.SpecialFolder.Recent) : Environment.ExpandEnvironmentVariables((bin.LiveFolderPath ?? string.Empty).Trim());
             string displayFolder = bin.LiveFolderRecentMode ? "Windows Recent Files" : GetFolderLeafLabel(expandedFolder);
             string sortLabel = bin.LiveFolderSort == LiveFolderSortOrder.NewestFirst ? "Newest first" : (bin.LiveFolderSort == LiveFolderSortOrder.TypeThenName ? "Type & name" : "Name A–Z");
             string filterLabel = !string.IsNullOrWhiteSpace(bin.LiveFolderFilter) ? "  •  Filter: " + bin.LiveFolderFilter.Trim() : string.Empty;
@@ -64,7 +64,7 @@ namespace WinBins.Views
             Grid.SetColumn(textStack, 1);
             rowGrid.Children.Add(textStack);
 
-            var actions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+            var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             var open = FluentTheme.CreateButton("Open", padding: new Thickness(10, 4, 10, 4), iconGlyph: "\uE8A7");
             open.Margin = new Thickness(0, 0, 6, 0);
             open.Click += delegate {
@@ -218,7 +218,7 @@ namespace WinBins.Views
             popup.IsOpen = true;
         }
 
-        private void SetLiveFolderSort(WinBins.Models.LiveFolderSortOrder sort)
+        private void SetLiveFolderSort(LiveFolderSortOrder sort)
         {
             if (_selectedBin == null || _selectedBin.LiveFolderSort == sort) return;
             _selectedBin.LiveFolderSort = sort;
@@ -735,7 +735,7 @@ namespace WinBins.Views
             }
         }
 
-        private void SetAppTheme(WinBins.Models.BinThemeMode mode)
+        private void SetAppTheme(BinThemeMode mode)
         {
             if (_configService.Current == null || _configService.Current.ThemeMode == mode)
             {

@@ -187,9 +187,9 @@ namespace WinBins.Views
 
             // Flyout configuration display sync
             _flyoutDrawerSubtitle.Text = _selectedBin.Name;
-            // The flyout expander is collapsed on every rebuild, including the early returns
-            // above, so reselecting a bin never leaves it open.
-            UpdateFlyoutExpanderVisual(false); // Starts collapsed default
+            // The drawer's visibility is re-applied without the slide-in animation, as on the
+            // early returns above; whether it shows depends on _flyoutOptionsExpanded.
+            UpdateFlyoutExpanderVisual(false);
 
             // Sync Layout values
             _columnsValueText.Text = _selectedBin.Columns.ToString();

@@ -131,7 +131,7 @@ namespace WinBins.Views
 			Button updateButton = sender as Button;
 			// The button stays disabled for the whole await so repeated clicks cannot start
 			// overlapping checks; finally re-enables it even on exceptions.
-			if ((object)updateButton != null)
+			if (updateButton != null)
 			{
 				updateButton.IsEnabled = false;
 			}
@@ -155,12 +155,12 @@ namespace WinBins.Views
 				}
 				else
 				{
-					ContentDialogWindow.ShowMessage(this, "Up to Date", "You are running the latest version of Bins (v1.5.7).");
+					ContentDialogWindow.ShowMessage(this, "Up to Date", $"You are running the latest version of Bins ({AppVersion.Display}).");
 				}
 			}
 			finally
 			{
-				if ((object)updateButton != null)
+				if (updateButton != null)
 				{
 					updateButton.IsEnabled = true;
 				}
@@ -190,7 +190,7 @@ namespace WinBins.Views
 		}
 		private void RebuildProfilesPanel()
 		{
-			if ((object)_profilesWrapPanel == null || _configService.Current == null)
+			if (_profilesWrapPanel == null || _configService.Current == null)
 			{
 				return;
 			}
@@ -243,8 +243,8 @@ namespace WinBins.Views
 		private Border CreateProfileChip(string label, bool isActive, Action onSelect, Action onDelete)
 		{
 			Border chip = new Border();
-			chip.Background = (Brush)(isActive ? FluentTheme.AccentBrush : FluentTheme.InputBg);
-			chip.BorderBrush = (Brush)(isActive ? FluentTheme.AccentBrush : FluentTheme.SurfaceStroke);
+			chip.Background = isActive ? FluentTheme.AccentBrush : FluentTheme.InputBg;
+			chip.BorderBrush = isActive ? FluentTheme.AccentBrush : FluentTheme.SurfaceStroke;
 			chip.BorderThickness = new Thickness(1.0);
 			chip.CornerRadius = new CornerRadius(14.0);
 			// The right padding shrinks from 12 to 6 when a delete glyph is shown, since the glyph
@@ -262,7 +262,7 @@ namespace WinBins.Views
 				Text = label,
 				FontSize = 12.0,
 				FontWeight = (isActive ? FontWeights.SemiBold : FontWeights.Normal),
-				Foreground = (Brush)(isActive ? FluentTheme.AccentInkBrush : FluentTheme.TextPrimary),
+				Foreground = isActive ? FluentTheme.AccentInkBrush : FluentTheme.TextPrimary,
 				VerticalAlignment = VerticalAlignment.Center
 			});
 			if (onDelete != null)
@@ -271,7 +271,7 @@ namespace WinBins.Views
 				deleteGlyph.Text = "\uE711";
 				deleteGlyph.FontFamily = FluentTheme.IconFont;
 				deleteGlyph.FontSize = 9.0;
-				deleteGlyph.Foreground = (Brush)(isActive ? FluentTheme.AccentInkBrush : FluentTheme.TextMuted);
+				deleteGlyph.Foreground = isActive ? FluentTheme.AccentInkBrush : FluentTheme.TextMuted;
 				deleteGlyph.VerticalAlignment = VerticalAlignment.Center;
 				deleteGlyph.Margin = new Thickness(8.0, 0.0, 2.0, 0.0);
 				deleteGlyph.ToolTip = "Delete profile";
@@ -305,13 +305,13 @@ namespace WinBins.Views
 			}
 			// The profile records only the ids of bins currently enabled on the taskbar; a null
 			// Bins list gives an empty profile.
-			List<string> list = (from b in _configService.Current.Bins ?? new List<WinBins.Models.BinGroup>()
+			List<string> enabledBinIds = (from b in _configService.Current.Bins ?? new List<BinGroup>()
 				where b != null && b.IsEnabledOnTaskbar
 				select b.Id).ToList();
 			BinProfile binProfile = new BinProfile
 			{
 				Name = dialog.ResultText.Trim(),
-				EnabledBinIds = list
+				EnabledBinIds = enabledBinIds
 			};
 			_configService.Current.Profiles.Add(binProfile);
 			// The new profile becomes active at once because it matches the present taskbar state.
@@ -321,8 +321,8 @@ namespace WinBins.Views
 		}
 		private void RestoreAutoBackup_Click(object sender, RoutedEventArgs e)
 		{
-			List<FileInfo> list = _configService.ListAutoBackupSnapshots();
-			if (list.Count == 0)
+			List<FileInfo> snapshots = _configService.ListAutoBackupSnapshots();
+			if (snapshots.Count == 0)
 			{
 				ContentDialogWindow.ShowMessage(this, "No Auto-Backups Yet", "Automatic snapshots are saved in:\n" + _configService.BackupsFolder + "\n\nThey are created automatically as you edit your Bins.");
 				return;
@@ -334,7 +334,7 @@ namespace WinBins.Views
 				menu.PlacementTarget = anchor;
 				menu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
 			}
-			foreach (FileInfo backup in list)
+			foreach (FileInfo backup in snapshots)
 			{
 				// Each menu entry shows the snapshot's write time and size; the closure captures
 				// this loop's own FileInfo.
@@ -370,15 +370,15 @@ namespace WinBins.Views
 			{
 				return;
 			}
-			if ((object)_hoverToOpenToggle != null)
+			if (_hoverToOpenToggle != null)
 			{
 				_configService.Current.HoverToOpenFlyout = _hoverToOpenToggle.IsChecked.GetValueOrDefault();
 			}
-			if ((object)_liveWindowThumbnailsToggle != null)
+			if (_liveWindowThumbnailsToggle != null)
 			{
 				_configService.Current.ShowLiveWindowThumbnails = _liveWindowThumbnailsToggle.IsChecked.GetValueOrDefault();
 			}
-			if ((object)_explorerContextMenuToggle != null)
+			if (_explorerContextMenuToggle != null)
 			{
 				_configService.Current.ExplorerContextMenuEnabled = _explorerContextMenuToggle.IsChecked.GetValueOrDefault();
 				ShellContextMenuService.SyncExplorerContextMenu(_configService.Current);
@@ -388,32 +388,32 @@ namespace WinBins.Views
 			_configService.Current.ClosePopupOnLaunch = _closeOnLaunchToggle.IsChecked.GetValueOrDefault();
 			_configService.Current.MinimizeToTrayOnClose = _minimizeToTrayToggle.IsChecked.GetValueOrDefault();
 			_configService.Current.LaunchAtStartup = _startupToggle.IsChecked.GetValueOrDefault();
-			if ((object)_showPinGuideToggle != null)
+			if (_showPinGuideToggle != null)
 			{
 				// The toggle shows the prompt, while the setting stores the inverse, hiding it.
 				_configService.Current.HidePinToTaskbarPrompt = !_showPinGuideToggle.IsChecked.GetValueOrDefault();
 			}
-			if ((object)_sendDiagnosticsToggle != null)
+			if (_sendDiagnosticsToggle != null)
 			{
 				_configService.Current.SendDiagnosticsAndUsage = _sendDiagnosticsToggle.IsChecked.GetValueOrDefault();
 			}
 			// A missing toggle counts as unchecked.
-			bool flag = _hideRunningAppsGlobalToggle?.IsChecked ?? false;
+			bool hideRunningApps = _hideRunningAppsGlobalToggle?.IsChecked ?? false;
 			// The global hide setting is copied into every bin, which overwrites per-bin choices;
 			// this runs when the toggle itself raised the event or when its state differs from the
 			// stored value, and only then are running windows resynced with the new flag.
-			if (sender == (object)_hideRunningAppsGlobalToggle || flag != _configService.Current.HideRunningAppsOnTaskbar)
+			if (sender == _hideRunningAppsGlobalToggle || hideRunningApps != _configService.Current.HideRunningAppsOnTaskbar)
 			{
-				_configService.Current.HideRunningAppsOnTaskbar = flag;
+				_configService.Current.HideRunningAppsOnTaskbar = hideRunningApps;
 				if (_configService.Current.Bins != null)
 				{
-					foreach (WinBins.Models.BinGroup bin in _configService.Current.Bins)
+					foreach (BinGroup bin in _configService.Current.Bins)
 					{
-						bin.HideRunningAppsOnTaskbar = flag;
+						bin.HideRunningAppsOnTaskbar = hideRunningApps;
 					}
 				}
 				_configService.Save();
-				_runningAppsManager?.SyncRunningWindows(flag);
+				_runningAppsManager?.SyncRunningWindows(hideRunningApps);
 				RefreshFullUi();
 			}
 			else
@@ -463,7 +463,7 @@ namespace WinBins.Views
 					return false;
 				}
 				string firstLine = text.Trim().Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
-				if (string.IsNullOrWhiteSpace(firstLine) || !WinBins.Models.BinItem.IsWebUrl(firstLine))
+				if (string.IsNullOrWhiteSpace(firstLine) || !BinItem.IsWebUrl(firstLine))
 				{
 					return false;
 				}
@@ -479,7 +479,7 @@ namespace WinBins.Views
 		{
 			// Internal reorder drags are accepted as Move everywhere in the window; the drop
 			// target under the pointer does the actual reordering, not this handler.
-			if (e.Data.GetDataPresent("WinBins.ManagerItemDrag") || e.Data.GetDataPresent("WinBins.ManagerBinDrag"))
+			if (e.Data.GetDataPresent(ManagerItemDragFormat) || e.Data.GetDataPresent(ManagerBinDragFormat))
 			{
 				e.Effects = DragDropEffects.Move;
 				e.Handled = true;
@@ -508,20 +508,20 @@ namespace WinBins.Views
 		private void MainWindow_Drop(object sender, System.Windows.DragEventArgs e)
 		{
 			_dropHighlightOverlay.Visibility = Visibility.Collapsed;
-			if (!e.Data.GetDataPresent("WinBins.ManagerItemDrag") && !e.Data.GetDataPresent("WinBins.ManagerBinDrag"))
+			if (!e.Data.GetDataPresent(ManagerItemDragFormat) && !e.Data.GetDataPresent(ManagerBinDragFormat))
 			{
 				if (_activePane == WorkspacePane.Bin && _selectedBin != null)
 				{
 					// A file drop takes priority over text, so a drag that carries both paths and
 					// a URL adds only the paths.
-					if (e.Data.GetDataPresent(DataFormats.FileDrop) && e.Data.GetData(DataFormats.FileDrop) is string[] array && array.Length != 0)
+					if (e.Data.GetDataPresent(DataFormats.FileDrop) && e.Data.GetData(DataFormats.FileDrop) is string[] paths && paths.Length != 0)
 					{
-						AddPathsToSelectedBin(array);
+						AddPathsToSelectedBin(paths);
 					}
 					else if (TryExtractDroppedWebUrl(e.Data, out string normalizedUrl))
 					{
-						WinBins.Models.BinGroup selectedBin = _selectedBin;
-						WinBins.Models.BinItem binItem = WinBins.Models.BinItem.FromUrl(normalizedUrl);
+						BinGroup selectedBin = _selectedBin;
+						BinItem binItem = BinItem.FromUrl(normalizedUrl);
 						// The new item is saved and synced before the favicon fetch starts, so the
 						// tile appears at once; the fetch then refreshes this captured bin even if
 						// the selection changes meanwhile.
@@ -562,15 +562,15 @@ namespace WinBins.Views
 			_profilesWrapPanel?.Children.Clear();
 			_accentSwatchItems.Clear();
 			_tileIconSizeButtons.Clear();
-			if ((object)_headerBinIcon != null)
+			if (_headerBinIcon != null)
 			{
 				_headerBinIcon.Source = null;
 			}
-			if ((object)_customIconPreviewImg != null)
+			if (_customIconPreviewImg != null)
 			{
 				_customIconPreviewImg.Source = null;
 			}
-			if ((object)_flyoutIconPreviewImg != null)
+			if (_flyoutIconPreviewImg != null)
 			{
 				_flyoutIconPreviewImg.Source = null;
 			}
@@ -600,7 +600,7 @@ namespace WinBins.Views
 						}
 						RefreshFullUi();
 					}
-				}), Array.Empty<object>());
+				}));
 			}
 		}
 

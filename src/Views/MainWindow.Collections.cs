@@ -73,15 +73,15 @@ namespace WinBins.Views
                 // exists now.
                 if (isFolder && Directory.Exists(expandedPath))
                 {
-                    var peekSub = new System.Windows.Controls.MenuItem
+                    var peekSub = new MenuItem
                     {
                         Header = "Peek folder",
                         Style = FluentTheme.CreateWin11MenuItemStyle(),
-                        Icon = new System.Windows.Controls.TextBlock { Text = "\uE8B7", FontFamily = FluentTheme.IconFont, FontSize = 13.5, Foreground = FluentTheme.TextSecondary, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
+                        Icon = new TextBlock { Text = "\uE8B7", FontFamily = FluentTheme.IconFont, FontSize = 13.5, Foreground = FluentTheme.TextSecondary, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
                     };
                     // The placeholder child gives the submenu an arrow so SubmenuOpened can fire;
                     // the folder contents are loaded only on the first open.
-                    peekSub.Items.Add(new System.Windows.Controls.MenuItem { Header = "Loading..." });
+                    peekSub.Items.Add(new MenuItem { Header = "Loading..." });
                     // Captured flag so the folder is enumerated once per menu instance; reopening
                     // the submenu reuses the items already loaded.
                     bool populated = false;
@@ -118,7 +118,7 @@ namespace WinBins.Views
             // Category / Tab submenu
             if (_selectedBin != null)
             {
-                var catSub = new System.Windows.Controls.MenuItem
+                var catSub = new MenuItem
                 {
                     Header = "Category / Tab",
                     Style = FluentTheme.CreateWin11MenuItemStyle(),
@@ -166,11 +166,11 @@ namespace WinBins.Views
             var otherBins = _configService.Current?.Bins?.Where(b => _selectedBin != null && !ReferenceEquals(b, _selectedBin)).ToList();
             if (otherBins != null && otherBins.Count > 0)
             {
-                var moveSub = new System.Windows.Controls.MenuItem
+                var moveSub = new MenuItem
                 {
                     Header = "Move to Bin",
                     Style = FluentTheme.CreateWin11MenuItemStyle(),
-                    Icon = new System.Windows.Controls.TextBlock { Text = "\uE8DE", FontFamily = FluentTheme.IconFont, FontSize = 13.5, Foreground = FluentTheme.TextSecondary, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
+                    Icon = new TextBlock { Text = "\uE8DE", FontFamily = FluentTheme.IconFont, FontSize = 13.5, Foreground = FluentTheme.TextSecondary, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
                 };
                 foreach (var destBin in otherBins)
                 {
@@ -452,7 +452,7 @@ namespace WinBins.Views
 
         private MenuItem BuildSystemActionsSubmenu()
         {
-            var sysMenu = new System.Windows.Controls.MenuItem
+            var sysMenu = new MenuItem
             {
                 Header = "System & Utility tile",
                 Style = FluentTheme.CreateWin11MenuItemStyle(),

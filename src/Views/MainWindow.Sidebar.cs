@@ -110,7 +110,7 @@ namespace WinBins.Views
                 row.Child = grid;
 
                 // ── Drag state  ────────────────────────────────────────────
-                System.Windows.Point? dragStart = null;
+                Point? dragStart = null;
                 bool dragged = false;
 
                 // Hover colouring is skipped on the selected row so its selected background is not
@@ -128,7 +128,7 @@ namespace WinBins.Views
                 {
                     if (e.LeftButton == MouseButtonState.Pressed && dragStart.HasValue)
                     {
-                        System.Windows.Point cur = e.GetPosition(this);
+                        Point cur = e.GetPosition(this);
                         // A 7-pixel dead zone in either axis separates a click from a drag, so
                         // small jitter during a click still selects the bin.
                         if (Math.Abs(cur.X - dragStart.Value.X) > 7 || Math.Abs(cur.Y - dragStart.Value.Y) > 7)
@@ -137,8 +137,8 @@ namespace WinBins.Views
                             // Clearing the start point prevents a second DoDragDrop from starting
                             // while this one is still in progress.
                             dragStart = null;
-                            System.Windows.DragDrop.DoDragDrop(
-                                row, new System.Windows.DataObject(ManagerBinDragFormat, capturedBinIdx), System.Windows.DragDropEffects.Move);
+                            DragDrop.DoDragDrop(
+                                row, new DataObject(ManagerBinDragFormat, capturedBinIdx), DragDropEffects.Move);
                         }
                     }
                 };
@@ -181,21 +181,21 @@ namespace WinBins.Views
                         // will happen.
                         if (from != capturedBinIdx)
                         {
-                            e.Effects = System.Windows.DragDropEffects.Move;
+                            e.Effects = DragDropEffects.Move;
                             row.BorderBrush = FluentTheme.AccentBrush;
                         }
-                        else e.Effects = System.Windows.DragDropEffects.None;
+                        else e.Effects = DragDropEffects.None;
                     }
                     else if (e.Data.GetDataPresent(ManagerItemDragFormat) &&
                              _selectedBin != null && !ReferenceEquals(_selectedBin, bin))
                     {
-                        e.Effects = System.Windows.DragDropEffects.Move;
+                        e.Effects = DragDropEffects.Move;
                         row.BorderBrush = FluentTheme.AccentBrush;
                         row.Background = FluentTheme.CardSelectedBg;
                     }
-                    else if (e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop))
+                    else if (e.Data.GetDataPresent(DataFormats.FileDrop))
                     {
-                        e.Effects = System.Windows.DragDropEffects.Copy;
+                        e.Effects = DragDropEffects.Copy;
                         row.BorderBrush = FluentTheme.AccentBrush;
                     }
                     else return;
@@ -229,7 +229,7 @@ namespace WinBins.Views
                             // The new order has to be persisted before the jump list is rebuilt,
                             // so the jump list reflects the saved order.
                             _configService.Save(false);
-                            WinBins.Services.JumpListService.SyncManagerJumpList(_configService, _iconService);
+                            JumpListService.SyncManagerJumpList(_configService, _iconService);
                             RefreshFullUi();
                         }
                         e.Handled = true;
@@ -241,9 +241,9 @@ namespace WinBins.Views
                         MoveItemToAnotherBin(_selectedBin, fromIdx, bin);
                         e.Handled = true;
                     }
-                    else if (e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop))
+                    else if (e.Data.GetDataPresent(DataFormats.FileDrop))
                     {
-                        string[] dropped = e.Data.GetData(System.Windows.DataFormats.FileDrop) as string[];
+                        string[] dropped = e.Data.GetData(DataFormats.FileDrop) as string[];
                         // Only paths that still exist on disk are added. The refresh chain runs
                         // only if at least one was added, so a drop of only missing paths changes
                         // nothing.
@@ -294,7 +294,7 @@ namespace WinBins.Views
             {
                 menu.Items.Add(FluentTheme.CreateMenuItem(
                     $"Open workspace ({openAllCount} items)",
-                    () => WinBins.Services.LauncherService.LaunchBinWorkspaceAsync(bin, _runningAppsManager),
+                    () => LauncherService.LaunchBinWorkspaceAsync(bin, _runningAppsManager),
                     iconGlyph: "\uE8A7"));
                 menu.Items.Add(FluentTheme.CreateMenuSeparator());
             }

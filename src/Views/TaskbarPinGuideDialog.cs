@@ -87,7 +87,7 @@ namespace WinBins.Views
 
             // A transparent background makes the empty parts of the panel hit-testable, so the
             // whole content area can be used to drag the frameless window.
-            var content = new StackPanel { Margin = new Thickness(24, 22, 24, 20), Background = System.Windows.Media.Brushes.Transparent };
+            var content = new StackPanel { Margin = new Thickness(24, 22, 24, 20), Background = Brushes.Transparent };
             content.MouseLeftButtonDown += (s, e) =>
             {
                 // DragMove throws if the button is no longer down when it runs, so the exception
@@ -111,7 +111,7 @@ namespace WinBins.Views
                 Margin = new Thickness(0, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center
             };
             _binIconImage = new Image { Width = 26, Height = 26 };
-            System.Windows.Media.RenderOptions.SetBitmapScalingMode(_binIconImage, System.Windows.Media.BitmapScalingMode.HighQuality);
+            RenderOptions.SetBitmapScalingMode(_binIconImage, BitmapScalingMode.HighQuality);
             iconBadge.Child = _binIconImage;
             Grid.SetColumn(iconBadge, 0);
             hero.Children.Add(iconBadge);
@@ -218,13 +218,13 @@ namespace WinBins.Views
             };
             // The button is docked right first, so with LastChildFill the checkbox fills the
             // remaining space on the left.
-            var bottomGrid = new DockPanel { LastChildFill = true };
+            var bottomDock = new DockPanel { LastChildFill = true };
 
             _primaryBtn = FluentTheme.CreateButton("Got it", isPrimary: true, padding: new Thickness(22, 6, 22, 6));
             _primaryBtn.MinWidth = 88;
             _primaryBtn.Click += (_, __) => Close();
             DockPanel.SetDock(_primaryBtn, Dock.Right);
-            bottomGrid.Children.Add(_primaryBtn);
+            bottomDock.Children.Add(_primaryBtn);
 
             // A missing config counts as "show the prompt", so the box starts unticked.
             bool hideAgain = _configService.Current?.HidePinToTaskbarPrompt ?? false;
@@ -234,9 +234,9 @@ namespace WinBins.Views
             _dontShowAgainCheck.VerticalAlignment = VerticalAlignment.Center;
             _dontShowAgainCheck.Checked   += DontShowAgain_Changed;
             _dontShowAgainCheck.Unchecked += DontShowAgain_Changed;
-            bottomGrid.Children.Add(_dontShowAgainCheck);
+            bottomDock.Children.Add(_dontShowAgainCheck);
 
-            bottomBar.Child = bottomGrid;
+            bottomBar.Child = bottomDock;
             Grid.SetRow(bottomBar, 1);
             dialogRoot.Children.Add(bottomBar);
 
@@ -332,12 +332,12 @@ namespace WinBins.Views
             // With no loaded config there is nowhere to store the choice, so the tick is left
             // without effect.
             if (_configService.Current == null) return;
-            bool val = _dontShowAgainCheck.IsChecked == true;
+            bool hidePrompt = _dontShowAgainCheck.IsChecked == true;
             // Only a real change writes config and raises SuppressionPreferenceChanged, so a
             // Checked or Unchecked event that matches the stored value is a no-op.
-            if (_configService.Current.HidePinToTaskbarPrompt != val)
+            if (_configService.Current.HidePinToTaskbarPrompt != hidePrompt)
             {
-                _configService.Current.HidePinToTaskbarPrompt = val;
+                _configService.Current.HidePinToTaskbarPrompt = hidePrompt;
                 // Saves without raising ConfigChanged; this dialog's listeners are notified right
                 // after the value is stored.
                 _configService.Save(false);
