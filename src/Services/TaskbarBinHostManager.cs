@@ -1094,8 +1094,8 @@ namespace WinBins.Services
                         break;
 
                     case Win32Interop.WM_ACTIVATE:
-                        int flags = (int)(wParam.ToInt64() & 0xFFFF);
-                        if (flags == Win32Interop.WA_ACTIVE || flags == Win32Interop.WA_CLICKACTIVE)
+                        int activationState = (int)(wParam.ToInt64() & 0xFFFF);
+                        if (activationState == Win32Interop.WA_ACTIVE || activationState == Win32Interop.WA_CLICKACTIVE)
                         {
                             // If the window is activated anyway, it is minimized again without
                             // activation before the click is reported.

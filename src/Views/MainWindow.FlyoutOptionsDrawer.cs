@@ -452,10 +452,10 @@ namespace WinBins.Views
             _liveFilterTextBox.LostKeyboardFocus += (_, __) =>
             {
                 if (_updatingUi || _selectedBin == null) return;
-                string val = (_liveFilterTextBox.Text ?? string.Empty).Trim();
-                if (!string.Equals(val, _selectedBin.LiveFolderFilter ?? string.Empty, StringComparison.Ordinal))
+                string filter = (_liveFilterTextBox.Text ?? string.Empty).Trim();
+                if (!string.Equals(filter, _selectedBin.LiveFolderFilter ?? string.Empty, StringComparison.Ordinal))
                 {
-                    _selectedBin.LiveFolderFilter = val;
+                    _selectedBin.LiveFolderFilter = filter;
                     SaveAndSyncSelectedBin(redrawTaskbar: true);
                 }
             };
